@@ -138,9 +138,9 @@ namespace cytevio.communication.server
             }
         }
 
-        private void ListenerCallback(IAsyncResult result)
+        private void ListenerCallback(IAsyncResult asyncResult)
         {
-            IHttpServerTransportContext context = listener.EndGetContext(result);
+            IHttpServerTransportContext context = listener.EndGetContext(asyncResult);
 
             context.Response.ContentEncoding = context.Request.ContentEncoding;
 
@@ -190,7 +190,7 @@ namespace cytevio.communication.server
                         // on the return value of the api.   200 is the successful return code so just close the output stream
                         // and return.   
                         context.Response.Close();
-                        this.listener.BeginGetContext(this.ListenerCallback, this.listener);
+                        this.listener?.BeginGetContext(this.ListenerCallback, this.listener);
                         return;
                     }
 
@@ -206,7 +206,7 @@ namespace cytevio.communication.server
                             rsp.StatusCode = 404;
                             rsp.StatusDescription = "Not Found";
                             context.Response.Close();
-                            this.listener.BeginGetContext(this.ListenerCallback, this.listener);
+                            this.listener?.BeginGetContext(this.ListenerCallback, this.listener);
                             return;
                         }
                         else
@@ -257,7 +257,7 @@ namespace cytevio.communication.server
 
             context.Response.Close();
             // After the response is closed add back another item to the input queue so the client can re-connect again
-            this.listener.BeginGetContext(this.ListenerCallback, this.listener);
+            this.listener?.BeginGetContext(this.ListenerCallback, this.listener);
         }
 
         protected virtual void PostProcessResult(ref string input)
@@ -342,11 +342,19 @@ namespace cytevio.communication.server
             }
         }
 
-        private void ListenerCallback(IAsyncResult result)
+        private void ListenerCallback(IAsyncResult asyncResult)
         {
             // hand this thread off so any queued call can use it while we're working on the current call
-            HttpListenerContext context = listener.EndGetContext(result);
-            listener.BeginGetContext(new AsyncCallback(this.ListenerCallback), listener);                
+            HttpListenerContext context;
+            try
+            {
+                context = listener.EndGetContext(asyncResult);
+                listener.BeginGetContext(new AsyncCallback(this.ListenerCallback), listener);
+            }
+            catch (Exception)
+            {
+                return; // the server was stopped
+            }
 
             context.Response.ContentEncoding = context.Request.ContentEncoding;
 
