@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+// Runs LogCleaner's Main with the stand-in `cmd` on PATH and the stand-in service states in a fresh
+// SC_STANDIN_DIR; cleanups read the config.json written beside the entry assembly (restored after).
+public class LogCleanerTests : IDisposable
+{
+    static readonly string[] Services = { "SYVIVO Plugin Manager", "SYVIVO Trace Agent", "SYVIVO Trace Server",
+        "SYVIVO DMPortal Server", "SYVIVO ESB Agent", "SYVIVO Connector SP Agent", "SYVIVO ESB Application Server",
+        "SYVIVO ESB Trigger Server", "SYVIVO ETL Agent" };
+    const string Me = "SYVIVO LogCleaner Service";
+
+    readonly string state = Path.Combine(Path.GetTempPath(), "lc-sc-" + Guid.NewGuid().ToString("N"));
+    readonly string site = Path.Combine(Path.GetTempPath(), "lc-site-" + Guid.NewGuid().ToString("N"));
+    static readonly string bin = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+    readonly string config = Path.Combine(bin, "config.json");
+    readonly string log = Path.Combine(bin, "LogCleaner.log");
+    readonly string savedConfig;
+    readonly int logStart;
+
+    public LogCleanerTests()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "ServiceControl", "cmd"))) dir = Path.GetDirectoryName(dir);
+        var stubs = Path.Combine(dir, "stubs", "ServiceControl");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        if (!path.StartsWith(stubs)) Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+        Environment.SetEnvironmentVariable("SC_STANDIN_DIR", state);
+        Directory.CreateDirectory(state);
+        savedConfig = File.ReadAllText(config);
+        logStart = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+    }
+
+    public void Dispose()
+    {
+        File.WriteAllText(config, savedConfig);
+        Directory.Delete(state, true);
+        if (Directory.Exists(site)) Directory.Delete(site, true);
+    }
+
+    static void Run(params string[] args) => typeof(LogCleaner.Tool).Assembly.EntryPoint.Invoke(null, new object[] { args });
+
+    string Status(string service) => File.ReadAllText(Path.Combine(state, service, "status")).Trim();
+    void SetStatus(string service, string status)
+    {
+        Directory.CreateDirectory(Path.Combine(state, service));
+        File.WriteAllText(Path.Combine(state, service, "status"), status);
+    }
+    string NewLog() => File.Exists(log) ? File.ReadAllText(log).Substring(logStart) : "";
+
+    static void Until(Func<bool> done)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(60); !done(); Thread.Sleep(50))
+            Assert.True(DateTime.UtcNow < end, "timed out");
+    }
+
+    // The install folder as Program.cs names its parts (off Windows the names hold the backslashes).
+    string Data => Path.Combine(site, "SYVIVO_DM\\trace\\data");
+    string PluginLog => Path.Combine(site, "SYVIVO_DM\\trace\\data\\pluginmanager.log");
+    string Temp => Path.Combine(site, "SYVIVO_DM\\trace\\data\\Temp\\");
+
+    // Lays out the install folder and starts a cleanup run (TimerInterval 0) as Program does with no
+    // arguments; the run then waits for Ctrl+C, so it is left on a background thread.
+    void StartCleanup()
+    {
+        Directory.CreateDirectory(Path.Combine(Data, "sub"));
+        Directory.CreateDirectory(Path.Combine(Temp, "inner"));
+        foreach (var f in new[] { Path.Combine(Data, "a.bin"), Path.Combine(Data, "sub", "b.bin"), Path.Combine(Data, "keep.txt"),
+            PluginLog, Path.Combine(Temp, "t.tmp"), Path.Combine(Temp, "inner", "x") })
+            File.WriteAllText(f, "x");
+        File.WriteAllText(config, "{ \"TimerInterval\": 0, \"deleteTemp\": true, \"installLocation\": "
+            + Newtonsoft.Json.JsonConvert.ToString(site) + " }");
+        new Thread(() => Run()) { IsBackground = true }.Start();
+    }
+
+    [Fact]
+    public void InstallCreatesTheServiceWithItsDescription()
+    {
+        Run("-install");
+
+        Assert.Equal("Stopped", Status(Me));
+        Assert.Equal("SYVIVO LogCleaner", File.ReadAllText(Path.Combine(state, Me, "description")).Trim());
+        Assert.Equal(typeof(LogCleaner.Tool).Assembly.Location, File.ReadAllText(Path.Combine(state, Me, "binPath")).Trim());
+    }
+
+    [Fact]
+    public void UninstallDeletesTheService()
+    {
+        SetStatus(Me, "Stopped");
+
+        Run("-uninstall");
+
+        Assert.False(Directory.Exists(Path.Combine(state, Me)));
+    }
+
+    [Fact]
+    public void CleanupStopsRunningServicesDeletesTheFilesAndStartsOnlyThoseAgain()
+    {
+        var running = new[] { Services[0], Services[3], Services[8] };
+        foreach (var s in Services) SetStatus(s, running.Contains(s) ? "Running" : "Stopped");
+
+        StartCleanup();
+
+        Until(() => running.All(s => Status(s) == "Stopped"));
+        Until(() => running.All(s => Status(s) == "Running"));
+        Assert.All(Services.Except(running), s => Assert.Equal("Stopped", Status(s)));
+        Assert.Equal(new[] { "keep.txt" }, Directory.GetFiles(Data, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        Assert.False(File.Exists(PluginLog));
+        Assert.Empty(Directory.GetFileSystemEntries(Temp));
+        Assert.Contains("LOGCLEANER_STARTING: starting application", NewLog());
+    }
+
+    [Fact]
+    public void ListedServiceNotInstalledEndsTheRunWithAnError()
+    {
+        foreach (var s in Services.Where(s => s != "SYVIVO ESB Agent")) SetStatus(s, "Stopped");
+
+        StartCleanup();
+
+        Until(() => NewLog().Contains("LOGCLEANER_ERROR: Error: System.InvalidOperationException: Service SYVIVO ESB Agent"));
+        Assert.True(File.Exists(PluginLog));
+        Assert.Equal(2, Directory.GetFiles(Data, "*.bin", SearchOption.AllDirectories).Length);
+    }
+}
