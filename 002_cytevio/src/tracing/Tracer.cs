@@ -176,7 +176,8 @@ namespace cytevio.tracing
                 // HighestSeverity records only severities of Error and above, so it stays at its
                 // default until an error is traced.
                 if (item.Severity > HighestSeverity && item.Severity >= TraceSeverity.Error) HighestSeverity = item.Severity;
-                processor.Process(DateTime.UtcNow, item.Key, item.TPCode, item.Severity, item.Message, args);
+                if (item.Enabled)
+                    processor.Process(DateTime.UtcNow, item.Key, item.TPCode, item.Severity, item.Message, args);
             }
            
         }

@@ -221,7 +221,7 @@ namespace cytevio.communication.server
                         jsonResult = resultData.Str("__body");
                     }
 
-                    if (result.Value.StringData != null)
+                    else if (result.Value.StringData != null)
                         jsonResult = result.Value.StringData;
                     else
                     {
@@ -420,7 +420,7 @@ namespace cytevio.communication.server
                     jsonResult = resultData.Str("__body");
                 }
 
-                if (result.Value.StringData != null)
+                else if (result.Value.StringData != null)
                     jsonResult = result.Value.StringData;
                 else
                 {

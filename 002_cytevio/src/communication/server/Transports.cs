@@ -222,18 +222,17 @@ namespace cytevio.communication.server
                 try
                 {
                     if (pipe == null)
-                    {
                         pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    if (!pipe.IsConnected)
                         await pipe.WaitForConnectionAsync();
-                    }
                     var len = BitConverter.ToUInt16(await Read(2), 0);
                     return await Read(len);
                 }
                 catch (Exception)
                 {
-                    // the client went away: wait for the next one
-                    pipe?.Dispose();
-                    pipe = null;
+                    // the client went away: wait for the next one on the same pipe, so that a
+                    // client connecting meanwhile is not turned away
+                    try { pipe?.Disconnect(); } catch (Exception) { pipe?.Dispose(); pipe = null; }
                 }
             }
             return null;
