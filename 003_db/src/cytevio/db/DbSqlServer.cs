@@ -308,7 +308,7 @@ namespace cytevio.db
 				string queryStr = GetQuery(query);
 
 				return Helper.Using(
-					() => new SqlCommand(queryStr, con, transaction).ExecuteReader(CommandBehavior.SingleRow),
+					() => new SqlCommand(queryStr, con, transaction).ExecuteReader(),
 					(reader) =>
 					{
 						IData values = factory.CreateData();
