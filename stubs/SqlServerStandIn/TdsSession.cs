@@ -233,7 +233,7 @@ internal sealed class TdsSession(TcpClient client, string pgConnectionString)
         try
         {
             var stmts = new SqlRewriter(tx != null, Names()).Translate(sql);
-            for (int i = 0; i < stmts.Count && !attention; i++) Exec(stmts[i], ps, tok, rpc || i < stmts.Count - 1);
+            for (int i = 0; i < stmts.Count && !attention; i++) Guarded(() => Exec(stmts[i], ps, tok, rpc || i < stmts.Count - 1));
             if (rpc) { w.Write((byte)0x79); w.Write(0); Done(0xFE, 0, 0, 0); }
             else if (stmts.Count == 0) Done(0xFD, 0, 0, 0);
         }
@@ -243,6 +243,17 @@ internal sealed class TdsSession(TcpClient client, string pgConnectionString)
             Done(rpc ? (byte)0xFE : (byte)0xFD, 2, 0, 0);
         }
         finally { running = null; }
+    }
+
+    // Inside a transaction each statement runs under a savepoint: a failing one is undone alone and the
+    // transaction stays usable, as in SQL Server (XACT_ABORT OFF); PostgreSQL would abort the whole transaction.
+    private void Guarded(Action run)
+    {
+        if (tx == null) { run(); return; }
+        tx.Save("stmt");
+        try { run(); }
+        catch { tx.Rollback("stmt"); throw; }
+        tx.Release("stmt");
     }
 
     private void Exec(Stmt st, Dictionary<string, (object, NpgsqlDbType)> ps, byte tok, bool more)
