@@ -483,7 +483,7 @@ internal sealed class TdsSession(TcpClient client, string pgConnectionString)
 
     private void Bulk(byte[] d)
     {
-        NpgsqlTransaction local = null;
+        NpgsqlTransaction local = null, saved = null;
         try
         {
             if (bulkTable == null) throw new StandInException(50000, "Bulk load data without a preceding insert bulk statement.");
@@ -502,6 +502,7 @@ internal sealed class TdsSession(TcpClient client, string pgConnectionString)
             string sql = $"INSERT INTO {bulkTable} ({string.Join(", ", names.Select(SqlRewriter.Q))}) VALUES ({string.Join(", ", names.Select((_, i) => "$" + (i + 1)))})";
             StandInServer.Log("bulk: " + sql);
             local = tx == null ? pg.BeginTransaction() : null;
+            (saved = tx)?.Save("stmt"); // in the session's transaction a failing load is undone alone (see Guarded)
             using var batch = new NpgsqlBatch(pg, tx ?? local);
             long count = 0;
             while (r.More && r.U8() == 0xD1)
@@ -518,9 +519,10 @@ internal sealed class TdsSession(TcpClient client, string pgConnectionString)
             }
             if (batch.BatchCommands.Count > 0) batch.ExecuteNonQuery();
             local?.Commit();
+            saved?.Release("stmt");
             Done(0xFD, 0x10, 0, count);
         }
-        catch (Exception e) when (e is not IOException) { ErrorOut(e); Done(0xFD, 2, 0, 0); }
+        catch (Exception e) when (e is not IOException) { saved?.Rollback("stmt"); ErrorOut(e); Done(0xFD, 2, 0, 0); }
         finally { try { local?.Dispose(); } catch { } bulkTable = null; }
     }
 }
