@@ -23,7 +23,7 @@ namespace LogCleaner
                 if(args[0].ToLower() == "-install")
                 {
                     // install service
-                    string cmdText = "sc create \"SYVIVO LogCleaner Service\" binPath= \"" + Assembly.GetExecutingAssembly().Location + "\" DisplayName= \"SYVIVO LogCleaner Service\" start= \"auto\"";
+                    string cmdText = "sc create \"SYVIVO LogCleaner Service\" binPath= \"" + Environment.ProcessPath + "\" DisplayName= \"SYVIVO LogCleaner Service\" start= \"auto\"";
                     // cmd /c runs sc, and WaitForExit makes the description step below run only
                     // after create has finished. The exit code is not checked.
                     var psi = new ProcessStartInfo("cmd", "/c " + cmdText);
@@ -107,9 +107,8 @@ namespace LogCleaner
             else
             {
                 // The interval setting is in days: 1 gives 1 * 24 * 60 * 60 * 1000 = 86,400,000
-                // ms. Due time 0 runs the first cleanup at once. The product is int arithmetic, so
-                // values above 24 overflow past int.MaxValue.
-                timer = new Timer(Tm_Elapsed, null, 0, IDataFuncs.Int(settings, "TimerInterval") * 24 * 60 * 60 * 1000);
+                // ms. Due time 0 runs the first cleanup at once.
+                timer = new Timer(Tm_Elapsed, null, 0L, IDataFuncs.Int(settings, "TimerInterval") * 24L * 60 * 60 * 1000);
             }
         }
 
@@ -171,7 +170,7 @@ namespace LogCleaner
                 killProcces("SYVIVO.PluginManager");
                 
 
-                DirectoryInfo traceData = new DirectoryInfo(Path.Combine(installLocation, "SYVIVO_DM\\trace\\data"));
+                DirectoryInfo traceData = new DirectoryInfo(Path.Combine(installLocation, "SYVIVO_DM", "trace", "data"));
                 // AllDirectories includes the Temp subfolder, so .bin files there are removed here
                 // as well.
                 FileInfo[] bin = traceData.GetFiles("*.bin", SearchOption.AllDirectories);
@@ -189,36 +188,40 @@ namespace LogCleaner
 
                 // File.Delete does not throw when the file is missing. It does throw if the file
                 // is locked, and that skips the Temp cleanup and the service restarts.
-                File.Delete(Path.Combine(installLocation, "SYVIVO_DM\\trace\\data\\pluginmanager.log"));
+                File.Delete(Path.Combine(installLocation, "SYVIVO_DM", "trace", "data", "pluginmanager.log"));
 
-                DirectoryInfo tempFiles = new DirectoryInfo(
-                    Path.Combine(installLocation, "SYVIVO_DM\\trace\\data\\Temp\\"));
-
-                // Each delete is caught on its own so one locked file does not stop the rest of
-                // the cleanup.
-                foreach (FileInfo file in tempFiles.GetFiles())
+                // The Temp folder's files and subfolders are cleaned only when deleteTemp is set.
+                if (deleteTemp)
                 {
-                    try
-                    {
-                        file.Delete();
-                    }
-                    catch (Exception e)
-                    {
-                        T.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
-                    }
-                }
+                    DirectoryInfo tempFiles = new DirectoryInfo(
+                        Path.Combine(installLocation, "SYVIVO_DM", "trace", "data", "Temp"));
 
-                foreach (DirectoryInfo file in tempFiles.GetDirectories())
-                {
-                    try
+                    // Each delete is caught on its own so one locked file does not stop the rest of
+                    // the cleanup.
+                    foreach (FileInfo file in tempFiles.GetFiles())
                     {
-                        // A recursive delete removes the whole subtree; the Temp folder itself is
-                        // kept.
-                        file.Delete(true);
+                        try
+                        {
+                            file.Delete();
+                        }
+                        catch (Exception e)
+                        {
+                            T.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
+                        }
                     }
-                    catch (Exception e)
+
+                    foreach (DirectoryInfo file in tempFiles.GetDirectories())
                     {
-                        T.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
+                        try
+                        {
+                            // A recursive delete removes the whole subtree; the Temp folder itself is
+                            // kept.
+                            file.Delete(true);
+                        }
+                        catch (Exception e)
+                        {
+                            T.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
+                        }
                     }
                 }
                 //start services

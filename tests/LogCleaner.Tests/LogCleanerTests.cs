@@ -58,21 +58,21 @@ public class LogCleanerTests : IDisposable
             Assert.True(DateTime.UtcNow < end, "timed out");
     }
 
-    // The install folder as Program.cs names its parts (off Windows the names hold the backslashes).
-    string Data => Path.Combine(site, "SYVIVO_DM\\trace\\data");
-    string PluginLog => Path.Combine(site, "SYVIVO_DM\\trace\\data\\pluginmanager.log");
-    string Temp => Path.Combine(site, "SYVIVO_DM\\trace\\data\\Temp\\");
+    // The install folder: installLocation/SYVIVO_DM/trace/data with its pluginmanager.log and Temp.
+    string Data => Path.Combine(site, "SYVIVO_DM", "trace", "data");
+    string PluginLog => Path.Combine(Data, "pluginmanager.log");
+    string Temp => Path.Combine(Data, "Temp");
 
-    // Lays out the install folder and starts a cleanup run (TimerInterval 0) as Program does with no
-    // arguments; the run then waits for Ctrl+C, so it is left on a background thread.
-    void StartCleanup()
+    // Lays out the install folder and starts a cleanup run as Program does with no arguments; the run
+    // then waits for Ctrl+C, so it is left on a background thread.
+    void StartCleanup(bool deleteTemp = true, int timerInterval = 0)
     {
         Directory.CreateDirectory(Path.Combine(Data, "sub"));
         Directory.CreateDirectory(Path.Combine(Temp, "inner"));
         foreach (var f in new[] { Path.Combine(Data, "a.bin"), Path.Combine(Data, "sub", "b.bin"), Path.Combine(Data, "keep.txt"),
-            PluginLog, Path.Combine(Temp, "t.tmp"), Path.Combine(Temp, "inner", "x") })
+            PluginLog, Path.Combine(Temp, "t.tmp"), Path.Combine(Temp, "c.bin"), Path.Combine(Temp, "inner", "x") })
             File.WriteAllText(f, "x");
-        File.WriteAllText(config, "{ \"TimerInterval\": 0, \"deleteTemp\": true, \"installLocation\": "
+        File.WriteAllText(config, $"{{ \"TimerInterval\": {timerInterval}, \"deleteTemp\": {(deleteTemp ? "true" : "false")}, \"installLocation\": "
             + Newtonsoft.Json.JsonConvert.ToString(site) + " }");
         new Thread(() => Run()) { IsBackground = true }.Start();
     }
@@ -84,7 +84,9 @@ public class LogCleanerTests : IDisposable
 
         Assert.Equal("Stopped", Status(Me));
         Assert.Equal("SYVIVO LogCleaner", File.ReadAllText(Path.Combine(state, Me, "description")).Trim());
-        Assert.Equal(typeof(LogCleaner.Tool).Assembly.Location, File.ReadAllText(Path.Combine(state, Me, "binPath")).Trim());
+        var binPath = File.ReadAllText(Path.Combine(state, Me, "binPath")).Trim();
+        Assert.Equal(Environment.ProcessPath, binPath);
+        Assert.DoesNotMatch(@"\.dll$", binPath);
     }
 
     [Fact]
@@ -97,20 +99,22 @@ public class LogCleanerTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(state, Me)));
     }
 
-    [Fact]
-    public void CleanupStopsRunningServicesDeletesTheFilesAndStartsOnlyThoseAgain()
+    // deleteTemp false keeps Temp's contents but not its .bin files; TimerInterval 30 (days) cleans at once.
+    [Theory, InlineData(true, 0), InlineData(false, 30)]
+    public void CleanupStopsRunningServicesDeletesTheFilesAndStartsOnlyThoseAgain(bool deleteTemp, int timerInterval)
     {
         var running = new[] { Services[0], Services[3], Services[8] };
         foreach (var s in Services) SetStatus(s, running.Contains(s) ? "Running" : "Stopped");
 
-        StartCleanup();
+        StartCleanup(deleteTemp, timerInterval);
 
         Until(() => running.All(s => Status(s) == "Stopped"));
         Until(() => running.All(s => Status(s) == "Running"));
         Assert.All(Services.Except(running), s => Assert.Equal("Stopped", Status(s)));
-        Assert.Equal(new[] { "keep.txt" }, Directory.GetFiles(Data, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+        Assert.Equal(deleteTemp ? new[] { "keep.txt" } : new[] { "keep.txt", "t.tmp", "x" },
+            Directory.GetFiles(Data, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(f => f));
         Assert.False(File.Exists(PluginLog));
-        Assert.Empty(Directory.GetFileSystemEntries(Temp));
+        Assert.Equal(deleteTemp ? 0 : 2, Directory.GetFileSystemEntries(Temp).Length);
         Assert.Contains("LOGCLEANER_STARTING: starting application", NewLog());
     }
 
@@ -123,6 +127,6 @@ public class LogCleanerTests : IDisposable
 
         Until(() => NewLog().Contains("LOGCLEANER_ERROR: Error: System.InvalidOperationException: Service SYVIVO ESB Agent"));
         Assert.True(File.Exists(PluginLog));
-        Assert.Equal(2, Directory.GetFiles(Data, "*.bin", SearchOption.AllDirectories).Length);
+        Assert.Equal(3, Directory.GetFiles(Data, "*.bin", SearchOption.AllDirectories).Length);
     }
 }
