@@ -56,10 +56,7 @@ public class ConfigTraceTests : IDisposable
     public void Dispose()
     {
         foreach (var dir in dirs)
-        {
             Directory.Delete(dir, true);
-            File.Delete(dir + "\\Trace\\Data\\Config\\TraceMatrix.csv");
-        }
     }
 
     [Fact]
@@ -151,7 +148,7 @@ public class ConfigTraceTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "junk.dll"), "not an assembly");
         Directory.CreateDirectory(Path.Combine(dir, "Trace", "Data", "Config"));
         Assert.Equal("Finished", new TraceMatrixGen().Generate(dir, true));
-        var lines = File.ReadAllLines(dir + "\\Trace\\Data\\Config\\TraceMatrix.csv");
+        var lines = File.ReadAllLines(Path.Combine(dir, "Trace", "Data", "Config", "TraceMatrix.csv"));
         Assert.Equal(new[]
         {
             "ID\tName\tCategory\tLevel\tTemplate\tParamNames",

@@ -95,9 +95,13 @@ public class ServerTests
         try
         {
             using (var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut))
+            using (var other = new NamedPipeClientStream(".", name, PipeDirection.InOut))
             {
                 pipe.Connect(10000);
                 Assert.Equal("{\"hello\":\"pipe\"}", PipeCall(pipe, "{\"__meta\":\"qx-hello\",\"name\":\"pipe\"}"));
+                // a second client is served while the first stays connected, then the first again
+                other.Connect(10000);
+                Assert.Equal("{\"hello\":\"other\"}", PipeCall(other, "{\"__meta\":\"qx-hello\",\"name\":\"other\"}"));
                 Assert.Equal("", PipeCall(pipe, "{\"__meta\":\"qx-nothing\"}"));
             }
             // the next client is served once the first has gone
@@ -126,9 +130,13 @@ public class ServerTests
         try
         {
             using (var ws = new ClientWebSocket())
+            using (var other = new ClientWebSocket())
             {
                 ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/hello"), CancellationToken.None).Wait();
                 Assert.Equal("{\"hello\":\"ws\"}", WsCall(ws, "{\"name\":\"ws\"}"));
+                // a second client is served while the first stays connected, then the first again
+                other.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/api/where?x=5"), CancellationToken.None).Wait();
+                Assert.Equal("{\"path\":\"where\",\"method\":\"POST\",\"q\":\"5\"}", WsCall(other, "{}"));
                 Assert.Equal("{\"hello\":\"again\"}", WsCall(ws, "{\"name\":\"again\"}"));
                 ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).Wait();
             }

@@ -68,7 +68,7 @@ namespace cytevio.tracing
             var lines = set.ToList();
             lines.Sort();
             // The Trace\Data\Config folder must already exist; WriteAllText does not create it.
-            var outfile = string.Format("{0}\\Trace\\Data\\Config\\TraceMatrix.csv", path);
+            var outfile = Path.Combine(path, "Trace", "Data", "Config", "TraceMatrix.csv");
 
             File.WriteAllText(outfile, "ID\tName\tCategory\tLevel\tTemplate\tParamNames\r\n");
             File.AppendAllLines(outfile, lines);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Specialized;
 using System.IO;
 using System.IO.Pipes;
@@ -11,6 +12,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Channels;
 using System.Threading.Tasks;
 using cytevio.interfaces;
 
@@ -114,43 +116,89 @@ namespace cytevio.communication.server
 
     /// <summary>
     /// A transport that carries one request body per message and answers each with one message;
-    /// every request is a POST to the transport's URL.
+    /// every request is a POST to the transport's URL. Every client that connects is served: its
+    /// messages are taken as they come, and each answer goes back to the client it answers.
     /// </summary>
     public abstract class MessageTransport : IHttpServerTransport
     {
         protected readonly IConfigurationFactory factory;
         protected Uri url;
-        protected NameValueCollection headers = new NameValueCollection();
         protected volatile bool closed;
+        private readonly Channel<(Client client, byte[] body)> messages = Channel.CreateUnbounded<(Client, byte[])>();
+        private readonly ConcurrentDictionary<Client, Client> clients = new ConcurrentDictionary<Client, Client>();
 
         protected MessageTransport(IConfigurationFactory factory)
         {
             this.factory = factory;
         }
 
-        /// <summary>The next message, waiting for a client when none is connected; null once closed</summary>
-        protected abstract Task<byte[]> Receive();
+        /// <summary>A connected client, with the URL and headers it connected with</summary>
+        protected abstract class Client : IDisposable
+        {
+            public Uri Url;
+            public NameValueCollection Headers = new NameValueCollection();
 
-        protected abstract Task Send(byte[] message);
+            /// <summary>The client's next message; null (or an exception) once it has gone</summary>
+            public abstract Task<byte[]> Receive();
+
+            public abstract Task Send(byte[] message);
+
+            public abstract void Dispose();
+        }
+
+        /// <summary>The next client to connect</summary>
+        protected abstract Task<Client> Accept();
 
         public virtual void Address(string address) => url = new Uri(address);
 
         public virtual void Start()
         {
+            Task.Run(async () =>
+            {
+                while (!closed)
+                {
+                    try
+                    {
+                        var client = await Accept();
+                        _ = Task.Run(() => Serve(client));
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            });
+        }
+
+        private async Task Serve(Client client)
+        {
+            clients[client] = client;
+            try
+            {
+                for (byte[] body; !closed && (body = await client.Receive()) != null;)
+                    messages.Writer.TryWrite((client, body));
+            }
+            catch (Exception)
+            {
+            }
+            // the client went away
+            clients.TryRemove(client, out _);
+            client.Dispose();
         }
 
         public void BeginGetContext(Action<IAsyncResult> callback, object state)
         {
             Task.Run(async () =>
             {
-                var body = await Receive();
-                if (body == null || closed)
+                (Client client, byte[] body) message;
+                try { message = await messages.Reader.ReadAsync(); }
+                catch (ChannelClosedException) { return; }
+                if (closed)
                     return;
                 var tcs = new TaskCompletionSource<IHttpServerTransportContext>(state);
                 tcs.SetResult(new TransportContext
                 {
-                    Request = new Request(this, body),
-                    Response = new Response(this)
+                    Request = new Request(this, message.client, message.body),
+                    Response = new Response(message.client)
                 });
                 callback(tcs.Task);
             });
@@ -161,18 +209,24 @@ namespace cytevio.communication.server
             return ((Task<IHttpServerTransportContext>)result).Result;
         }
 
-        public abstract void Close();
+        public virtual void Close()
+        {
+            closed = true;
+            messages.Writer.TryComplete();
+            foreach (var client in clients.Keys)
+                client.Dispose();
+        }
 
         public void Dispose() => Close();
 
         private class Request : IHttpServerTransportRequest
         {
-            public Request(MessageTransport t, byte[] body)
+            public Request(MessageTransport t, Client c, byte[] body)
             {
-                Url = t.url;
-                Headers = t.headers;
+                Url = c.Url;
+                Headers = c.Headers;
                 InputStream = new MemoryStream(body);
-                Query = TransportContext.Query(t.factory, System.Web.HttpUtility.ParseQueryString(t.url.Query));
+                Query = TransportContext.Query(t.factory, System.Web.HttpUtility.ParseQueryString(c.Url.Query));
             }
 
             public string HttpMethod => "POST";
@@ -187,10 +241,10 @@ namespace cytevio.communication.server
 
         private class Response : IHttpServerTransportResponse
         {
-            private readonly MessageTransport t;
+            private readonly Client c;
             private readonly MemoryStream output = new MemoryStream();
 
-            public Response(MessageTransport t) => this.t = t;
+            public Response(Client c) => this.c = c;
 
             public Encoding ContentEncoding { get; set; }
             public int StatusCode { get; set; }
@@ -198,13 +252,18 @@ namespace cytevio.communication.server
             public string ContentType { get; set; }
             public Stream OutputStream => output;
             public void AddHeader(string name, string value) { }
-            public void Close() => t.Send(output.ToArray()).Wait();
+
+            public void Close()
+            {
+                try { c.Send(output.ToArray()).Wait(); }
+                catch (Exception) { } // the client has gone; the others are still served
+            }
         }
     }
 
     /// <summary>
     /// A named pipe, "pipe://name"; each message is framed as BidiConnection frames its blocks:
-    /// a 16-bit little-endian length, then the UTF-8 text.
+    /// a 16-bit little-endian length, then the UTF-8 text. Each client has a pipe instance of its own.
     /// </summary>
     public class NamedPipeTransport : MessageTransport
     {
@@ -214,53 +273,52 @@ namespace cytevio.communication.server
         {
         }
 
-        protected override async Task<byte[]> Receive()
+        protected override async Task<Client> Accept()
         {
             var name = (url.Host + url.AbsolutePath).Trim('/');
-            while (!closed)
-            {
-                try
-                {
-                    if (pipe == null)
-                        pipe = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                    if (!pipe.IsConnected)
-                        await pipe.WaitForConnectionAsync();
-                    var len = BitConverter.ToUInt16(await Read(2), 0);
-                    return await Read(len);
-                }
-                catch (Exception)
-                {
-                    // the client went away: wait for the next one on the same pipe, so that a
-                    // client connecting meanwhile is not turned away
-                    try { pipe?.Disconnect(); } catch (Exception) { pipe?.Dispose(); pipe = null; }
-                }
-            }
-            return null;
+            pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            await pipe.WaitForConnectionAsync();
+            return new PipeClient(pipe) { Url = url };
         }
 
-        private async Task<byte[]> Read(int len)
+        private class PipeClient : Client
         {
-            var buffer = new byte[len];
-            for (int idx = 0; idx < len;)
-            {
-                var cnt = await pipe.ReadAsync(buffer, idx, len - idx);
-                if (cnt == 0)
-                    throw new EndOfStreamException();
-                idx += cnt;
-            }
-            return buffer;
-        }
+            private readonly NamedPipeServerStream pipe;
 
-        protected override async Task Send(byte[] message)
-        {
-            await pipe.WriteAsync(new[] { (byte)(message.Length & 0xFF), (byte)(message.Length >> 8) }, 0, 2);
-            await pipe.WriteAsync(message, 0, message.Length);
-            await pipe.FlushAsync();
+            public PipeClient(NamedPipeServerStream pipe) => this.pipe = pipe;
+
+            public override async Task<byte[]> Receive()
+            {
+                var len = BitConverter.ToUInt16(await Read(2), 0);
+                return await Read(len);
+            }
+
+            private async Task<byte[]> Read(int len)
+            {
+                var buffer = new byte[len];
+                for (int idx = 0; idx < len;)
+                {
+                    var cnt = await pipe.ReadAsync(buffer, idx, len - idx);
+                    if (cnt == 0)
+                        throw new EndOfStreamException();
+                    idx += cnt;
+                }
+                return buffer;
+            }
+
+            public override async Task Send(byte[] message)
+            {
+                await pipe.WriteAsync(new[] { (byte)(message.Length & 0xFF), (byte)(message.Length >> 8) }, 0, 2);
+                await pipe.WriteAsync(message, 0, message.Length);
+                await pipe.FlushAsync();
+            }
+
+            public override void Dispose() => pipe.Dispose();
         }
 
         public override void Close()
         {
-            closed = true;
+            base.Close();
             pipe?.Dispose();
         }
     }
@@ -275,7 +333,6 @@ namespace cytevio.communication.server
         private readonly string certName;
         private TcpListener tcp;
         private Uri address;
-        private WebSocket socket;
 
         public WebSocketTransport(IConfigurationFactory factory, string certName) : base(factory)
         {
@@ -293,73 +350,86 @@ namespace cytevio.communication.server
             var ip = IPAddress.TryParse(address.Host, out var parsed) ? parsed : address.Host == "localhost" ? IPAddress.Loopback : IPAddress.Any;
             tcp = new TcpListener(ip, address.Port);
             tcp.Start();
+            base.Start();
         }
 
-        protected override async Task<byte[]> Receive()
+        protected override async Task<Client> Accept() => new WsClient(this, await tcp.AcceptTcpClientAsync());
+
+        private class WsClient : Client
         {
-            while (!closed)
+            private readonly WebSocketTransport t;
+            private readonly TcpClient client;
+            private WebSocket socket;
+
+            public WsClient(WebSocketTransport t, TcpClient client)
             {
-                try
+                this.t = t;
+                this.client = client;
+            }
+
+            public override async Task<byte[]> Receive()
+            {
+                if (socket == null)
+                    socket = await Upgrade();
+                var message = new MemoryStream();
+                var buffer = new byte[8192];
+                WebSocketReceiveResult res;
+                do
                 {
-                    if (socket == null)
-                        socket = await Accept();
-                    var message = new MemoryStream();
-                    var buffer = new byte[8192];
-                    WebSocketReceiveResult res;
-                    do
-                    {
-                        res = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                        message.Write(buffer, 0, res.Count);
-                    } while (!res.EndOfMessage);
-                    if (res.MessageType != WebSocketMessageType.Close)
-                        return message.ToArray();
-                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
-                }
-                catch (Exception)
+                    res = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    message.Write(buffer, 0, res.Count);
+                } while (!res.EndOfMessage);
+                if (res.MessageType != WebSocketMessageType.Close)
+                    return message.ToArray();
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                return null;
+            }
+
+            private async Task<WebSocket> Upgrade()
+            {
+                Stream stream = client.GetStream();
+                if (t.certName != null)
                 {
+                    var ssl = new SslStream(stream);
+                    await ssl.AuthenticateAsServerAsync(FindCertificate(t.certName));
+                    stream = ssl;
                 }
-                // the client went away: wait for the next one
-                socket?.Dispose();
-                socket = null;
-            }
-            return null;
-        }
 
-        private async Task<WebSocket> Accept()
-        {
-            var client = await tcp.AcceptTcpClientAsync();
-            Stream stream = client.GetStream();
-            if (certName != null)
-            {
-                var ssl = new SslStream(stream);
-                await ssl.AuthenticateAsServerAsync(FindCertificate(certName));
-                stream = ssl;
+                // the HTTP upgrade request: request line, then headers up to an empty line
+                var head = new StringBuilder();
+                while (!head.ToString().EndsWith("\r\n\r\n"))
+                {
+                    var b = stream.ReadByte();
+                    if (b < 0)
+                        throw new EndOfStreamException();
+                    head.Append((char)b);
+                }
+                var lines = head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (var line in lines.Skip(1))
+                {
+                    var i = line.IndexOf(':');
+                    if (i > 0)
+                        Headers.Add(line.Substring(0, i).Trim(), line.Substring(i + 1).Trim());
+                }
+                Url = new Uri(t.address, lines[0].Split(' ')[1]);
+
+                var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(Headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+                var answer = Encoding.ASCII.GetBytes($"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n");
+                await stream.WriteAsync(answer, 0, answer.Length);
+                await stream.FlushAsync();
+                return WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
             }
 
-            // the HTTP upgrade request: request line, then headers up to an empty line
-            var head = new StringBuilder();
-            while (!head.ToString().EndsWith("\r\n\r\n"))
+            public override Task Send(byte[] message)
             {
-                var b = stream.ReadByte();
-                if (b < 0)
-                    throw new EndOfStreamException();
-                head.Append((char)b);
+                return socket.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Text, true, CancellationToken.None);
             }
-            var lines = head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            headers = new NameValueCollection();
-            foreach (var line in lines.Skip(1))
-            {
-                var i = line.IndexOf(':');
-                if (i > 0)
-                    headers.Add(line.Substring(0, i).Trim(), line.Substring(i + 1).Trim());
-            }
-            url = new Uri(address, lines[0].Split(' ')[1]);
 
-            var accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            var answer = Encoding.ASCII.GetBytes($"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n");
-            await stream.WriteAsync(answer, 0, answer.Length);
-            await stream.FlushAsync();
-            return WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
+            public override void Dispose()
+            {
+                socket?.Abort();
+                client.Dispose();
+            }
         }
 
         private static X509Certificate2 FindCertificate(string name)
@@ -377,16 +447,10 @@ namespace cytevio.communication.server
             throw new ArgumentException($"No certificate with a private key named '{name}'");
         }
 
-        protected override Task Send(byte[] message)
-        {
-            return socket.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Text, true, CancellationToken.None);
-        }
-
         public override void Close()
         {
-            closed = true;
+            base.Close();
             tcp?.Stop();
-            socket?.Abort();
         }
     }
 }
