@@ -2,7 +2,9 @@
 // Creates, in the PostgreSQL database, the SQL Server catalogue that the client's T-SQL reads:
 // schema dbo for user tables; schema sys with sysobjects, syscolumns, systypes, sysdatabases,
 // sys.schemas, object_id(), newid(), sp_tablecollations_100(); and INFORMATION_SCHEMA views
-// (TABLES, COLUMNS with SQL Server type names) in mssql_information_schema.
+// (TABLES, COLUMNS with SQL Server type names) in mssql_information_schema. Everyday T-SQL: 0 and 1 as bit
+// (int to boolean made an implicit cast), getdate(), isnull(), len(), scope_identity() (also @@IDENTITY),
+// and + on strings.
 using Npgsql;
 
 namespace SqlServerStandIn;
@@ -32,6 +34,14 @@ CREATE OR REPLACE VIEW sys.syscolumns AS SELECT a.attname::text AS name, o.id, a
 CREATE OR REPLACE VIEW sys.systypes AS SELECT DISTINCT name, xtype, xtype AS xusertype FROM sys.typemap;
 CREATE OR REPLACE VIEW sys.sysdatabases AS SELECT datname::text AS name, oid::int AS dbid FROM pg_database WHERE datname = current_database();
 CREATE OR REPLACE FUNCTION sys.newid() RETURNS uuid LANGUAGE sql VOLATILE AS 'SELECT gen_random_uuid()';
+UPDATE pg_cast SET castcontext = 'i' WHERE castsource = 'int4'::regtype AND casttarget = 'bool'::regtype;
+CREATE OR REPLACE FUNCTION sys.getdate() RETURNS timestamp LANGUAGE sql STABLE AS 'SELECT localtimestamp(3)';
+CREATE OR REPLACE FUNCTION sys.isnull(anycompatible, anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE AS 'SELECT coalesce($1, $2)';
+CREATE OR REPLACE FUNCTION sys.len(text) RETURNS int LANGUAGE sql IMMUTABLE AS 'SELECT length(rtrim($1))';
+DO $$ BEGIN CREATE OPERATOR sys.+ (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat); EXCEPTION WHEN duplicate_function THEN END $$;
+DO $$ BEGIN CREATE DOMAIN sys.identity_value AS numeric(38,0); EXCEPTION WHEN duplicate_object THEN END $$;
+CREATE OR REPLACE FUNCTION sys.scope_identity() RETURNS sys.identity_value LANGUAGE plpgsql VOLATILE AS $$
+ BEGIN RETURN lastval(); EXCEPTION WHEN object_not_in_prerequisite_state THEN RETURN NULL; END $$;
 CREATE OR REPLACE FUNCTION sys.object_id(sch text, nm text, typ text) RETURNS int LANGUAGE sql STABLE AS $$
  SELECT o.id FROM sys.sysobjects o JOIN sys.schemas s ON s.schema_id = o.uid
  WHERE o.name = nm AND (coalesce(sch, '') = '' OR s.name = sch) AND (typ IS NULL OR o.xtype = upper(trim(typ)))

@@ -2,7 +2,8 @@
 // Translates the T-SQL that reaches the stand-in into PostgreSQL: splits a batch into statements,
 // turns [names] into "names", @params into $n, SQL Server types into PostgreSQL types, and rewrites
 // the few T-SQL-only shapes (IF ... DROP, ALTER TABLE ADD, DEFAULT ... FOR, PRIMARY KEY CLUSTERED,
-// TABLESAMPLE (n ROWS), OBJECT_ID, exec sp_tablecollations_100, SET, USE, insert bulk).
+// IDENTITY(seed, step), SELECT TOP n, @@IDENTITY, TABLESAMPLE (n ROWS), OBJECT_ID, exec sp_tablecollations_100,
+// SET, USE, insert bulk). Each statement is translated just before it runs, with the tables known then.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -24,14 +25,17 @@ internal sealed class Stmt
     public Stmt Body;               // If body
 }
 
-// catalog: lower-case table name -> [table name, column names...]. Bare identifiers are case-insensitive in
-// SQL Server; those naming a table of the statement, or one of its columns, become quoted catalogue names.
-internal sealed class SqlRewriter(bool inTransaction, IReadOnlyDictionary<string, List<string>> catalog)
+// tables() gives the catalogue as each statement is translated: lower-case table name -> [table name, column names...].
+// Bare identifiers are case-insensitive in SQL Server; those naming a table of the statement, or one of its columns,
+// become quoted catalogue names.
+internal sealed class SqlRewriter(bool inTransaction, Func<IReadOnlyDictionary<string, List<string>>> tables)
 {
+    private IReadOnlyDictionary<string, List<string>> catalog;
     private Dictionary<string, string> names = new();
 
     private void Scope(List<Tok> s)
     {
+        catalog = tables();
         names = new Dictionary<string, string>();
         var ambiguous = new HashSet<string>();
         foreach (var t in s)
@@ -58,22 +62,27 @@ internal sealed class SqlRewriter(bool inTransaction, IReadOnlyDictionary<string
         ["MONEY"] = "numeric(19,4)", ["FLOAT"] = "float8",
     };
 
-    public List<Stmt> Translate(string sql)
+    public List<Func<Stmt>> Translate(string sql)
     {
         var parts = Split(Lex(sql));
-        var res = new List<Stmt>();
+        var res = new List<Func<Stmt>>();
         for (int i = 0; i < parts.Count; i++)
         {
-            if (parts[i][0].U == "IF")
+            var part = parts[i];
+            if (part[0].U == "IF")
             {
                 if (i + 1 >= parts.Count) throw new NotSupportedException("IF without a statement");
-                var st = new Stmt { Kind = StmtKind.If };
-                Scope(parts[i]);
-                st.Sql = "SELECT (" + Emit(parts[i], 1, parts[i].Count, st.Params) + ")::boolean";
-                st.Body = One(parts[++i]);
-                res.Add(st);
+                var body = parts[++i];
+                res.Add(() =>
+                {
+                    var st = new Stmt { Kind = StmtKind.If };
+                    Scope(part);
+                    st.Sql = "SELECT (" + Emit(part, 1, part.Count, st.Params) + ")::boolean";
+                    st.Body = One(body);
+                    return st;
+                });
             }
-            else res.Add(One(parts[i]));
+            else res.Add(() => One(part));
         }
         return res;
     }
@@ -252,8 +261,9 @@ internal sealed class SqlRewriter(bool inTransaction, IReadOnlyDictionary<string
     {
         var sb = new StringBuilder();
         string limit = null;
-        var after = new Dictionary<int, string>();
+        var after = new Dictionary<int, string>(); // text to append after token k, inner shapes' first
         void Add(string x) { if (sb.Length > 0 && sb[^1] != '.' && x != "." && x != ",") sb.Append(' '); sb.Append(x); }
+        void Suffix(int k, string x) => after[k] = x + after.GetValueOrDefault(k);
         for (int i = from; i < to; i++)
         {
             if (i > from && after.Remove(i - 1, out var suffix)) sb.Append(suffix);
@@ -263,6 +273,7 @@ internal sealed class SqlRewriter(bool inTransaction, IReadOnlyDictionary<string
             if (t.K == 's') { Add(Lit(t.S)); continue; }
             if (t.K != 'w') { Add(u.StartsWith("0X") ? $"'\\x{t.S[2..]}'::bytea" : t.S); continue; }
             if (u == "@@TRANCOUNT") { Add(inTransaction ? "1" : "0"); continue; }
+            if (u == "@@IDENTITY") { Add("scope_identity()"); continue; }
             if (u == "INFORMATION_SCHEMA" && i + 1 < to && s[i + 1].S == ".") { Add("mssql_information_schema"); continue; }
             if (u.StartsWith('@') && !u.StartsWith("@@"))
             {
@@ -292,10 +303,25 @@ internal sealed class SqlRewriter(bool inTransaction, IReadOnlyDictionary<string
                 continue;
             }
             if (!dotted && u is "CLUSTERED" or "NONCLUSTERED") continue;
+            if (!dotted && u == "IDENTITY") // IDENTITY(seed, step): numbered from the seed by the step
+            {
+                var a = call ? string.Concat(s.GetRange(i + 2, Close(s, i + 1) - i - 2).Select(x => x.S)).Split(',') : ["1", "1"];
+                Add($"GENERATED BY DEFAULT AS IDENTITY (START WITH {a[0]} INCREMENT BY {a[1]} {(a[1].StartsWith('-') ? "MAXVALUE" : "MINVALUE")} {a[0]})");
+                if (call) i = Close(s, i + 1);
+                continue;
+            }
+            if (!dotted && u == "TOP" && i > from && s[i - 1].U is "SELECT" or "DISTINCT")
+            {
+                int e = s[i + 1].S == "(" ? Close(s, i + 1) : i + 1, end = e; // TOP n: LIMIT n at the end of this query
+                for (int d = 0; end + 1 < to && (d > 0 || s[end + 1].S != ")"); end++) d += s[end + 1].S == "(" ? 1 : s[end + 1].S == ")" ? -1 : 0;
+                Suffix(end, " LIMIT " + Emit(s, i + 1, e + 1, prm));
+                i = e;
+                continue;
+            }
             if (!dotted && u is "COUNT" or "COUNT_BIG" && call)
             {
                 int e = Close(s, i + 1); // COUNT is int in SQL Server, bigint in PostgreSQL
-                if (u == "COUNT" && !(e + 1 < to && s[e + 1].U == "OVER")) { Add("CAST(count"); after[e] = " AS int)"; }
+                if (u == "COUNT" && !(e + 1 < to && s[e + 1].U == "OVER")) { Add("CAST(count"); Suffix(e, " AS int)"); }
                 else Add("count");
                 continue;
             }
@@ -312,7 +338,8 @@ internal sealed class SqlRewriter(bool inTransaction, IReadOnlyDictionary<string
                 Add(pgType);
                 continue;
             }
-            Add(!call && !Keywords.Contains(u) && names.TryGetValue(t.S.ToLowerInvariant(), out var real) ? Q(real) : t.S);
+            bool name = !Keywords.Contains(u) && (!call || catalog.ContainsKey(t.S.ToLowerInvariant())); // INSERT INTO t (...)
+            Add(name && names.TryGetValue(t.S.ToLowerInvariant(), out var real) ? Q(real) : t.S);
         }
         if (after.Remove(to - 1, out var last)) sb.Append(last);
         if (limit != null) sb.Append(" LIMIT ").Append(limit);

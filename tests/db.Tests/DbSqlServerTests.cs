@@ -96,7 +96,7 @@ namespace db.Tests
             using (var r = db.OpenReader(new QueryBase { Table = t, Select = "name", Where = "id > 1", Order = "id" }).Value)
                 while (r.Read()) names.Add(r.GetString(0));
             Assert.Equal(new[] { "b", "c" }, names);
-            Assert.Equal(3, db.MultiRow(Q($"select * from [{t}]")).Value.Count());
+            Assert.Equal(new[] { 3, 2 }, db.MultiRow(Q($"select top 2 * from [{t}] where cast(id as bit) = 1 order by id desc")).Value.Select(r => r.Int("id")));
 
             Assert.True(db.Execute(Q("select * from [no such table]")).Failure);
         }
