@@ -27,7 +27,7 @@ public class ResultTests
         IResult<object> covariant = failed;
         var carried = RVHelper.AsRV<bool>(covariant);
         Assert.Equal((false, "Error: boom"), (carried.Value, carried.Info()));
-        Assert.Equal("Error: boom", Assert.Throws<ApplicationException>(() => carried.Check()).Message);
+        Assert.Equal("boom", Assert.Throws<ApplicationException>(() => carried.Check()).Message);
     }
 
     [Fact]

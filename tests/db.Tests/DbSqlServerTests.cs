@@ -15,6 +15,7 @@ namespace db.Tests
     {
         public string Name { get; set; }
         public int Qty { get; set; }
+        public decimal Price { get; set; }
         public DateTime When { get; set; }
         public Address Addr { get; set; }
         public List<Line> Lines { get; set; }
@@ -68,11 +69,13 @@ namespace db.Tests
             var ins = db.Prepare(DbStatementType.Insert, t, OrderDefs, (string)null).Check().Value;
             Assert.Equal(1, db.Insert(ins, Row(new Order
             {
-                Name = "a", Qty = 1, When = new DateTime(2024, 5, 6), Addr = new Address { City = "Paris" },
+                Name = "a", Qty = 1, Price = 12.50m, When = new DateTime(2024, 5, 6), Addr = new Address { City = "Paris" },
                 Lines = new List<Line> { new Line { Sku = "s1", Count = 1 }, new Line { Sku = "s2", Count = 2 } },
                 Tags = new List<string> { "x", "y" }
             })).Value);
             db.Insert(ins, Row(new Order { Name = "b", Qty = 2, When = DateTime.MinValue })).Check();
+            Assert.True(ins.IsValid);
+            Assert.Equal(2, ins.TotalDataCount);
             return t;
         }
 
@@ -222,16 +225,16 @@ namespace db.Tests
             var t = Name("b");
             db.EnsureTable(t, defs).Check();
 
-            db.BulkInsert(t, defs, add => { add(F.Create().Set("A", 1).Set("B", "x")); add(F.Create().Set("A", 2)); }, null).Check();
+            Assert.Equal(2, db.BulkInsert(t, defs, add => { add(F.Create().Set("A", 1).Set("B", "x")); add(F.Create().Set("A", 2)); }, null).Value);
             var buf = new object[2];
-            db.BulkInsert(t, defs, (add) => { for (int i = 3; i < 5; i++) { buf[0] = i; buf[1] = "y" + i; add(buf, true); } }, null).Check();
+            Assert.Equal(2, db.BulkInsert(t, defs, (add) => { for (int i = 3; i < 5; i++) { buf[0] = i; buf[1] = "y" + i; add(buf, true); } }, null).Value);
             Assert.Equal(new[] { "1x", "2", "3y3", "4y4" }, db.MultiRow(new QueryBase { Table = t, Order = "A" }).Value.Select(r => r.Str("A") + r.Str("B")));
 
             var t2 = Name("b");
             db.EnsureTable(t2, defs).Check();
             db.Execute(Q($"insert into [{t2}] (A) values (99)")).Check();
             using (var r = db.OpenReader(new QueryBase { Table = t, Select = "A, B" }).Value)
-                db.BulkInsert(t2, r, F.Create().Set("truncate", true)).Check();
+                Assert.Equal(4, db.BulkInsert(t2, r, F.Create().Set("truncate", true)).Value);
             Assert.Equal(new[] { 1, 2, 3, 4 }, db.MultiRow(new QueryBase { Table = t2, Order = "A" }).Value.Select(r => r.Int("A")));
 
             Assert.True(db.BulkInsert(t, defs, add => { add(F.Create().Set("A", 5)); throw new InvalidOperationException("source broke"); }, null).Failure);
@@ -244,6 +247,7 @@ namespace db.Tests
             var a = db.SingleRow(new QueryBase { Table = t, Where = "Name = 'a'" }).Value;
             Assert.Equal("Paris", a.Str("Addr#City"));
             Assert.Equal(new DateTime(2024, 5, 6), a.Get<DateTime>("When"));
+            Assert.Equal(12.5m, a.Get<decimal>("Price"));
             Assert.Null(db.SingleRow(new QueryBase { Table = t, Where = "Name = 'b'" }).Value["When"]);
 
             var lines = db.MultiRow(new QueryBase { Table = t + "#Lines", Order = "Sku" }).Value.ToList();
@@ -279,6 +283,9 @@ namespace db.Tests
 
             Assert.True(db.LoadSingle(t, null, false, false).Failure);
             Assert.True(db.LoadSingle<Order>(t, "Name = 'z'").Failure);
+            var missing = db.LoadMulti(Name("none"), null, false, false);
+            Assert.True(missing.Failure);
+            Assert.DoesNotContain("Error: Error:", missing.Info());
         }
 
         [Fact]
@@ -302,7 +309,7 @@ namespace db.Tests
             Assert.Equal("nvarchar(50)", TypeMapping.DotNetType2SqlType(typeof(string), true, 50));
             Assert.Equal("nvarchar(max)", TypeMapping.DotNetType2SqlType(typeof(string)));
             Assert.Equal("uniqueidentifier", TypeMapping.DotNetType2SqlType(typeof(QxID)));
-            Assert.Equal("decimal(38)", TypeMapping.DotNetType2SqlType(typeof(decimal), true, 10));
+            Assert.Equal("decimal(38,10)", TypeMapping.DotNetType2SqlType(typeof(decimal), true, 10));
             Assert.Equal("System.SByte", TypeMapping.SqlType2DotNetType("tinyint"));
             Assert.Throws<ApplicationException>(() => TypeMapping.SqlType2DotNetType("nvarchar(50)"));
             Assert.Equal(SqlDbType.UniqueIdentifier, TypeMapping.DotNetType2SqlDbType(typeof(QxID)));

@@ -54,11 +54,11 @@ namespace cytevio.data.common
             return result;
         }
 
-        /// <summary>Throws when the result failed</summary>
+        /// <summary>Throws when the result failed, with its messages' texts (a catch adds the type)</summary>
         public static IResult<T> Check<T>(this IResult<T> result)
         {
             if (result.Failure)
-                throw new ApplicationException(result.Info());
+                throw new ApplicationException(string.Join(Environment.NewLine, result.Msgs.Select(m => m.Text)));
             return result;
         }
     }

@@ -62,7 +62,7 @@ namespace cytevio.db
 			}
 
 			public IList<FieldDef> FieldDefs { get; private set; }
-			public bool IsValid { get; private set; }
+			public bool IsValid { get; internal set; }
 			public string Table { get; private set; }
 			public int TotalDataCount { get; private set; }
 			public DbStatementType Type { get; private set; }
@@ -789,6 +789,8 @@ namespace cytevio.db
 				{
 					bulkCopy.DestinationTableName = table;
 					bulkCopy.BatchSize = batchSize;
+					bulkCopy.NotifyAfter = 1;
+					bulkCopy.SqlRowsCopied += (s, e) => count = (int)e.RowsCopied;
 
 					// Columns are mapped by name, so reader column names must match the
 					// destination column names.
@@ -800,7 +802,7 @@ namespace cytevio.db
 					bulkCopy.WriteToServer(reader);
 				}
 
-				// Always returns 0, not the number of rows copied.
+				// The number of rows copied.
 				return count.AsRV();
 			});
 		}
@@ -927,6 +929,7 @@ namespace cytevio.db
 					command.Parameters.Add(sp);
 				}
 				context.Command = command;
+				context.IsValid = true;
 				return context.AsRV();
 			});
 		}
@@ -1036,6 +1039,7 @@ namespace cytevio.db
 				{
 					res = command.ExecuteNonQuery().AsRV();
 				}
+				ctx.IncrCount();
 
 				// Child rows are inserted only after the parent row, and only for inserts. The
 				// first failing child insert stops the loop and its result is returned, which

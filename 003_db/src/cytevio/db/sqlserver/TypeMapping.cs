@@ -61,10 +61,10 @@ namespace cytevio.db.sqlserver
                     return ("real");                                    //      4 bytes
 
                 case "System.Decimal":
-                    // With addSize the precision is fixed at 38 and no scale is given, whatever
-                    // the size argument is.
+                    // With addSize the precision is fixed at 38 with scale 10, whatever the size
+                    // argument is.
                     return ("decimal"                                   //     17 bytes
-                                + (addSize ? "(38)" : ""));
+                                + (addSize ? "(38,10)" : ""));
 
                 case "System.Guid":
                         return ("uniqueidentifier");                    //     16 bytes
