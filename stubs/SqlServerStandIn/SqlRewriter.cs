@@ -269,7 +269,7 @@ internal sealed class SqlRewriter(bool inTransaction, Func<IReadOnlyDictionary<s
             if (i > from && after.Remove(i - 1, out var suffix)) sb.Append(suffix);
             var t = s[i];
             string u = t.U;
-            if (t.K == 'i') { Add(Q(t.S)); continue; }
+            if (t.K == 'i') { Add(Q(names.TryGetValue(t.S.ToLowerInvariant(), out var n) ? n : t.S)); continue; } // [name] in another case too
             if (t.K == 's') { Add(Lit(t.S)); continue; }
             if (t.K != 'w') { Add(u.StartsWith("0X") ? $"'\\x{t.S[2..]}'::bytea" : t.S); continue; }
             if (u == "@@TRANCOUNT") { Add(inTransaction ? "1" : "0"); continue; }
