@@ -233,9 +233,7 @@ internal sealed class TdsSession(TcpClient client, string pgConnectionString)
         try
         {
             var stmts = new SqlRewriter(tx != null, Names).Translate(sql);
-            for (int i = 0, retry = 1; i < stmts.Count && !attention; i++)
-                try { Guarded(() => Exec(stmts[i](), ps, tok, rpc || i < stmts.Count - 1)); }
-                catch (PostgresException e) when (e.SqlState is "42P01" or "42703" && retry-- > 0) { namesVersion = -1; i--; } // names may be stale (DDL elsewhere): reload, run again
+            for (int i = 0; i < stmts.Count && !attention; i++) Guarded(() => Exec(stmts[i](), ps, tok, rpc || i < stmts.Count - 1));
             if (rpc) { w.Write((byte)0x79); w.Write(0); Done(0xFE, 0, 0, 0); }
             else if (stmts.Count == 0) Done(0xFD, 0, 0, 0);
         }
