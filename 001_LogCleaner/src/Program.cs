@@ -119,6 +119,7 @@ namespace LogCleaner
 
         private void RunLogCleanup()
         {
+            List<string> wasRunning = new List<string>();
             try
             {
                 var formatter = new JsonFormatter(factory);
@@ -142,25 +143,29 @@ namespace LogCleaner
                
                 string installLocation = IDataFuncs.Str(settings, "installLocation");
 
-                List<string> wasRunning = new List<string>();
-
                 //kill services
                 services.ForEach(x =>
                 {
-                    // A name not installed on this machine makes Status throw
-                    // InvalidOperationException, which also ends the run in the outer catch.
-                    var serviceController = new ServiceController(x);
-
-                    if (serviceController.Status == ServiceControllerStatus.Running)
+                    try
                     {
-                        // Only services found Running are recorded, so the restart at the end
-                        // brings back just what this run stopped and leaves stopped ones alone.
-                        wasRunning.Add(x);
-                        serviceController.Stop();
-                        // WaitForStatus throws System.ServiceProcess.TimeoutException after one
-                        // minute. That aborts the whole cleanup into the outer catch, and services
-                        // already stopped are not restarted.
-                        serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 1, 0));
+                        // A name not installed on this machine makes Status throw
+                        // InvalidOperationException; it is traced and the other services go on.
+                        using var serviceController = new ServiceController(x);
+
+                        if (serviceController.Status == ServiceControllerStatus.Running)
+                        {
+                            // Only services found Running are recorded, so the restart at the end
+                            // brings back just what this run stopped and leaves stopped ones alone.
+                            wasRunning.Add(x);
+                            serviceController.Stop();
+                            // WaitForStatus throws System.ServiceProcess.TimeoutException after one
+                            // minute; the service is still restarted at the end.
+                            serviceController.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 1, 0));
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        T.Trace(TP.LOGCLEANER_STOPSERVICEERROR, x + ": " + e.Message);
                     }
                 });
             
@@ -187,7 +192,7 @@ namespace LogCleaner
                 }
 
                 // File.Delete does not throw when the file is missing. It does throw if the file
-                // is locked, and that skips the Temp cleanup and the service restarts.
+                // is locked, and that skips the Temp cleanup; the services are restarted anyway.
                 File.Delete(Path.Combine(installLocation, "SYVIVO_DM", "trace", "data", "pluginmanager.log"));
 
                 // The Temp folder's files and subfolders are cleaned only when deleteTemp is set.
@@ -224,21 +229,29 @@ namespace LogCleaner
                         }
                     }
                 }
-                //start services
-                wasRunning.ForEach(x =>
-                {
-                    var serviceController = new ServiceController(x);
-
-                    serviceController.Start();
-                });
-
-   
             }
             catch (Exception e)
             {
                 // Every failure outside the per-file deletes ends here, after being traced with
                 // its full exception text.
                 T.Trace(TP.LOGCLEANER_ERROR, e.ToString());
+            }
+            finally
+            {
+                //start services, also after a failed run
+                wasRunning.ForEach(x =>
+                {
+                    try
+                    {
+                        using var serviceController = new ServiceController(x);
+
+                        serviceController.Start();
+                    }
+                    catch (Exception e)
+                    {
+                        T.Trace(TP.LOGCLEANER_STARTSERVICEERROR, x + ": " + e.Message);
+                    }
+                });
             }
         }
 
@@ -252,7 +265,7 @@ namespace LogCleaner
             foreach (var process in Process.GetProcessesByName(proccesName))
             {
                 // Kill on a process that has already exited throws, which also lands in the outer
-                // catch.
+                // catch; the stopped services are still restarted.
                 process.Kill();
                 process.WaitForExit();
             }

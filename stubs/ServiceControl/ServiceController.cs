@@ -10,7 +10,7 @@ namespace System.ServiceProcess
 {
     internal enum ServiceControllerStatus { Stopped = 1, StartPending, StopPending, Running, ContinuePending, PausePending, Paused }
 
-    internal class ServiceController
+    internal class ServiceController : IDisposable
     {
         readonly string name;
         readonly string file;
@@ -25,6 +25,8 @@ namespace System.ServiceProcess
         public ServiceControllerStatus Status => File.Exists(file)
             ? Enum.Parse<ServiceControllerStatus>(File.ReadAllText(file).Trim())
             : throw new InvalidOperationException($"Service {name} was not found on computer '.'.");
+
+        public void Dispose() { }
 
         public void Start() => Set(ServiceControllerStatus.Running);
 

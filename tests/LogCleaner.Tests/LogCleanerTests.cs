@@ -118,15 +118,20 @@ public class LogCleanerTests : IDisposable
         Assert.Contains("LOGCLEANER_STARTING: starting application", NewLog());
     }
 
+    // A listed service that is not installed is traced and passed over; a failure later in the run
+    // (here a missing Temp folder) still starts the stopped services again.
     [Fact]
-    public void ListedServiceNotInstalledEndsTheRunWithAnError()
+    public void MissingServiceIsSkipped_AndAFailedRunStillRestartsTheStoppedServices()
     {
-        foreach (var s in Services.Where(s => s != "SYVIVO ESB Agent")) SetStatus(s, "Stopped");
+        var running = new[] { Services[1], Services[8] };
+        foreach (var s in Services.Where(s => s != "SYVIVO ESB Agent")) SetStatus(s, running.Contains(s) ? "Running" : "Stopped");
 
         StartCleanup();
+        Directory.Delete(Temp, true);
 
-        Until(() => NewLog().Contains("LOGCLEANER_ERROR: Error: System.InvalidOperationException: Service SYVIVO ESB Agent"));
-        Assert.True(File.Exists(PluginLog));
-        Assert.Equal(3, Directory.GetFiles(Data, "*.bin", SearchOption.AllDirectories).Length);
+        Until(() => NewLog().Contains("LOGCLEANER_ERROR: Error: System.IO.DirectoryNotFoundException"));
+        Until(() => running.All(s => Status(s) == "Running"));
+        Assert.Contains("LOGCLEANER_STOPSERVICEERROR: Failed to stop a service, service: SYVIVO ESB Agent", NewLog());
+        Assert.Equal(new[] { "keep.txt" }, Directory.GetFiles(Data, "*", SearchOption.AllDirectories).Select(Path.GetFileName));
     }
 }
