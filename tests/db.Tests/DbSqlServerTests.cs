@@ -238,6 +238,16 @@ namespace db.Tests
             Assert.Equal(new[] { 1, 2, 3, 4 }, db.MultiRow(new QueryBase { Table = t2, Order = "A" }).Value.Select(r => r.Int("A")));
 
             Assert.True(db.BulkInsert(t, defs, add => { add(F.Create().Set("A", 5)); throw new InvalidOperationException("source broke"); }, null).Failure);
+
+            // Inside a transaction the copy joins it; a truncate that fails (the table is referenced
+            // by a foreign key) fails the insert, and no rows are added.
+            var inTran = db.Transaction(() => db.BulkInsert(t, defs, add => add(F.Create().Set("A", 5)), null));
+            Assert.Equal((false, 1, 5), (inTran.Failure, inTran.Value, Count(t)));
+            var (p, c) = (Name("bp"), Name("bc"));
+            db.ExecuteBatch($"create table [{p}] ([A] int primary key, [B] nvarchar(20))\r\nGO\r\ncreate table [{c}] ([A] int references [{p}] ([A]))\r\nGO\r\ninsert into [{p}] values (1, 'x')").Check();
+            Assert.True(db.BulkInsert(p, defs, add => add(F.Create().Set("A", 2)), F.Create().Set("truncate", true)).Failure);
+            Assert.Equal(1, Count(p));
+            db.Execute(Q($"drop table [{c}]")).Check();
         }
 
         [Fact]
@@ -262,6 +272,13 @@ namespace db.Tests
             Assert.Equal(new[] { "a9" }, db.MultiRow(new QueryBase { Table = t }).Value.Select(r => r.Str("Name") + r.Int("Qty")));
 
             Assert.True(db.Prepare(DbStatementType.Update, t, OrderDefs, (List<string>)null).Failure);
+
+            // A child list of value types is stored item by item.
+            var n = Name("n");
+            var nDefs = new List<FieldDef> { new FieldDef("__id"), new FieldDef("Nums", new List<FieldDef> { new FieldDef("__parentId"), new FieldDef("#item", typeof(int)) }) };
+            db.EnsureTable(n, nDefs).Check();
+            db.Insert(db.Prepare(DbStatementType.Insert, n, nDefs, (string)null).Value, F.Create().Set("Nums", new List<int> { 4, 5 })).Check();
+            Assert.Equal(new[] { 4, 5 }, db.MultiRow(new QueryBase { Table = n + "#Nums", Order = "[#item]" }).Value.Select(r => r.Int("#item")));
         }
 
         [Fact]
@@ -310,7 +327,7 @@ namespace db.Tests
             Assert.Equal("nvarchar(max)", TypeMapping.DotNetType2SqlType(typeof(string)));
             Assert.Equal("uniqueidentifier", TypeMapping.DotNetType2SqlType(typeof(QxID)));
             Assert.Equal("decimal(38,10)", TypeMapping.DotNetType2SqlType(typeof(decimal), true, 10));
-            Assert.Equal("System.SByte", TypeMapping.SqlType2DotNetType("tinyint"));
+            Assert.Equal("System.Byte", TypeMapping.SqlType2DotNetType("tinyint"));
             Assert.Throws<ApplicationException>(() => TypeMapping.SqlType2DotNetType("nvarchar(50)"));
             Assert.Equal(SqlDbType.UniqueIdentifier, TypeMapping.DotNetType2SqlDbType(typeof(QxID)));
             Assert.Equal(SqlDbType.NVarChar, TypeMapping.DotNetType2SqlDbType(typeof(Uri)));

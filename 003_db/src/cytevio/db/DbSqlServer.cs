@@ -478,11 +478,10 @@ namespace cytevio.db
 			List<IData> result = new List<IData>();
 
 			// Asks TABLESAMPLE for 20% more rows, because it returns an approximate number, then
-			// trims the result to this inflated count. For example, 1000 requested becomes 1200
-			// sampled and at most 1200 kept.
-			rowCount = (int)(rowCount * 1.2);
+			// trims the result to the requested count. For example, 1000 requested becomes 1200
+			// sampled and at most 1000 kept.
 			var dataSet = MultiRow(
-				$"use[{EscapeName(dataSourceName)}] SELECT * FROM [{EscapeName(schemaName)}].[{EscapeName(dataSetName)}] TABLESAMPLE ({rowCount} ROWS)")
+				$"use[{EscapeName(dataSourceName)}] SELECT * FROM [{EscapeName(schemaName)}].[{EscapeName(dataSetName)}] TABLESAMPLE ({(int)(rowCount * 1.2)} ROWS)")
 				.Value;
 			result.AddRange(dataSet.Take(rowCount));
 
@@ -736,8 +735,8 @@ namespace cytevio.db
 					{
 						var l = new List<FieldDef>().With(x => x.AddRange(fd.SubDefs));
 						// Child tables are handled even when the parent itself did not change.
-						// Their changes do not affect the returned flag.
-						EnsureTable($"{table}#{fd.Name}", l, recreateTable);
+						// Their changes do not affect the returned flag; their failure does.
+						EnsureTable($"{table}#{fd.Name}", l, recreateTable).Check();
 					}
 				}
 
@@ -776,16 +775,15 @@ namespace cytevio.db
 			{
 				if (truncate)
 				{
-					// The truncate result is not checked, so a failed truncate still goes on to
-					// load rows.
-					Execute($"truncate table [{EscapeName(table)}]");
+					// A failed truncate fails the insert, so no rows are added to the old data.
+					Execute($"truncate table [{EscapeName(table)}]").Check();
 				}
 
 				int count = 0;
 
-				// TableLock takes a bulk update lock for the whole copy. No transaction is passed
-				// to SqlBulkCopy here.
-				using (var bulkCopy = new SqlBulkCopy(con, SqlBulkCopyOptions.TableLock, null))
+				// TableLock takes a bulk update lock for the whole copy. Inside Transaction the copy
+				// runs in its transaction.
+				using (var bulkCopy = new SqlBulkCopy(con, SqlBulkCopyOptions.TableLock, transaction))
 				{
 					bulkCopy.DestinationTableName = table;
 					bulkCopy.BatchSize = batchSize;
@@ -1073,8 +1071,7 @@ namespace cytevio.db
 							{
 								IEnumerable c2 = null;
 								// A string list is checked before the object list. Any other
-								// enumerable type falls through to an empty list, so no child rows
-								// are inserted for it.
+								// enumerable type, such as a list of ints, is taken as it is.
 								if (itemList is IEnumerable<string> itemIds)
 								{
 									c2 = itemIds;
@@ -1086,7 +1083,7 @@ namespace cytevio.db
 
 								if (c2 == null)
 								{
-									c2 = new List<object>();
+									c2 = itemList;
 								}
 
 								if (c2 != null)

@@ -91,9 +91,9 @@ namespace cytevio.db.sqlserver
         {
             switch (type)
             {
-                // Byte and SByte both map to tinyint, so reading tinyint back always gives
-                // System.SByte.
-                case "tinyint": return ("System.SByte");                     //      1 Byte
+                // Byte and SByte both map to tinyint, which is unsigned (0-255), so reading
+                // tinyint back gives System.Byte.
+                case "tinyint": return ("System.Byte");                      //      1 Byte
                 case "smallint": return ("System.Int16");                    //      2 Bytes
                 case "int": return ("System.Int32");                         //      4 Bytes
                 case "bigint": return ("System.Int64");                      //      8 Bytes
