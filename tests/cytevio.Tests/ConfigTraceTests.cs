@@ -82,10 +82,12 @@ public class ConfigTraceTests : IDisposable
         {
             var json = AppConfig.Load();
             Assert.Equal(("json", 2), (json.Str("source"), json.Int("n")));
-            // an .exe.config name reads the calling assembly's own .config appSettings
-            var exe = AppConfig.Load(TempDir(), "Other.exe.config");
+            // an .exe.config name reads that file's appSettings
+            var dir = TempDir();
+            File.WriteAllText(Path.Combine(dir, "Other.exe.config"), "<configuration><appSettings><add key=\"Source\" value=\"exe\"/></appSettings></configuration>");
+            var exe = AppConfig.Load(dir, "Other.exe.config");
             Assert.Equal(new[] { "Source" }, exe.Keys);
-            Assert.Equal("appSettings", exe.Str("Source"));
+            Assert.Equal("exe", exe.Str("Source"));
         }
         finally { File.Delete(entryConfig); }
     }

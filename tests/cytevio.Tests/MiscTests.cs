@@ -6,9 +6,15 @@ using cytevio.util.common;
 
 namespace cytevio.Tests;
 
-public class Maintenance : IDatabaseMaintenance
+// The abstract base comes first in the assembly; the plug-in is the class that implements it.
+public abstract class MaintenanceBase : IDatabaseMaintenance
 {
-    public IR<bool> Execute(string tag, string target, IData parameters, IData connectionData, ITracer tracer)
+    public abstract IR<bool> Execute(string tag, string target, IData parameters, IData connectionData, ITracer tracer);
+}
+
+public class Maintenance : MaintenanceBase
+{
+    public override IR<bool> Execute(string tag, string target, IData parameters, IData connectionData, ITracer tracer)
     {
         if (tag == "throw")
             throw new InvalidOperationException("plug-in failed");
@@ -30,6 +36,7 @@ public class Order
     public string[] Tags { get; set; }
     public Line[] Extra { get; set; }
 }
+public class Node { public string Name { get; set; } public Node Parent { get; set; } public List<Node> Children { get; set; } }
 public class WithDictionary { public Dictionary<string, int> Map { get; set; } }
 
 [ModuleRequireLicense((ModuleType)1, (LicenseType)2)]
@@ -77,6 +84,8 @@ public class MiscTests
         var defs = typeof(Order).DiscoverMeta((name, type) => name != "Ship#Geo" && name != "Lines" && name != "Tags" && name != "Extra");
         Assert.Equal(new[] { "Id", "Qty", "Day", "Ship#City" }, defs.Select(d => d.Name));
         Assert.Throws<ApplicationException>(() => typeof(WithDictionary).DiscoverMeta());
+        // A type that refers to itself is not expanded again.
+        Assert.Equal(new[] { "Name", "Children", "__id" }, typeof(Node).DiscoverMeta().Select(d => d.Name));
         Assert.False("s".IsEnumerable());
         Assert.True(new List<int>().IsEnumerable());
         Assert.True(typeof(string[]).IsEnumerableOf<string>());

@@ -71,6 +71,7 @@ public class ServerTests
             Assert.Equal("{\"path\":\"where\",\"method\":\"GET\",\"q\":\"1\"}", Call(HttpMethod.Get, url + "where?x=1").Body);
             Assert.Equal(404, Post(url + "nothing").Code);
             Assert.Equal(500, Post(url + "fail").Code);
+            Assert.Equal("<p>body</p>", Post(url + "body").Body);
         }
         finally { server.Stop(); }
     });

@@ -238,6 +238,10 @@ namespace db.Tests
             Assert.Equal(new[] { 1, 2, 3, 4 }, db.MultiRow(new QueryBase { Table = t2, Order = "A" }).Value.Select(r => r.Int("A")));
 
             Assert.True(db.BulkInsert(t, defs, add => { add(F.Create().Set("A", 5)); throw new InvalidOperationException("source broke"); }, null).Failure);
+            // A copy that fails while rows are still coming releases their producer.
+            var released = new System.Threading.ManualResetEventSlim();
+            Assert.True(db.BulkInsert(Name("none"), defs, add => { for (int i = 0; i < 100000 && add(F.Create().Set("A", i)); i++) { } released.Set(); }, null).Failure);
+            Assert.True(released.Wait(10000));
 
             // Inside a transaction the copy joins it; a truncate that fails (the table is referenced
             // by a foreign key) fails the insert, and no rows are added.

@@ -26,7 +26,7 @@ namespace cytevio.communication
                 return false;
 
             data.GetMeta(out string meta);
-            if( meta != null)
+            if( meta != null && meta.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))
             {
                 string suffix = meta.Substring(Prefix.Length);
                 return this.HasFunction(suffix);
@@ -43,7 +43,7 @@ namespace cytevio.communication
                 return QxResponse.EmptyRV;
 
             request.GetMeta(out string meta);
-            if(meta != null)
+            if(meta != null && meta.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))
             {
                 var meth = meta.Substring(Prefix.Length).Replace("-", "");
                 this.CheckFunctions();

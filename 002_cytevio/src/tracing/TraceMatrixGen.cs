@@ -20,8 +20,9 @@ namespace cytevio.tracing
 
             var gen = new GenTracer();
 
-            var exes = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories);
-            var dlls = Directory.GetFiles(path, "*.dll", SearchOption.AllDirectories);
+            var option = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var exes = Directory.GetFiles(path, "*.exe", option);
+            var dlls = Directory.GetFiles(path, "*.dll", option);
             var files = exes.Concat(dlls);
 
             var set = new HashSet<string>();

@@ -90,9 +90,8 @@ namespace cytevio.tracing
                                 var realCount = item.MessageParameterNames.Length;
                                 for (int i = 0; i < realCount; i++)
                                 {
-                                    // Checks only that the digit text appears somewhere in the
-                                    // message, so for 11 names, "1" already matches inside "{10}".
-                                    if (!item.Message.Contains($"{i}")) throw new ArgumentOutOfRangeException($"MessageParameterNames has too many items for message format");
+                                    // Each name needs its placeholder, such as "{1}", "{1,5}" or "{1:N}".
+                                    if (!System.Text.RegularExpressions.Regex.IsMatch(item.Message, "\\{" + i + "[,:}]")) throw new ArgumentOutOfRangeException($"MessageParameterNames has too many items for message format");
                                 }
                             }
                         }

@@ -114,6 +114,8 @@ namespace cytevio.communication.server
                 queueSize = 1;
                 this.listener = new WebSocketTransport(this.factory, certName);
             }
+            else
+                throw new ArgumentException("address must start with http, pipe or ws");
 
             this.started = true;
 
@@ -135,6 +137,7 @@ namespace cytevio.communication.server
                 this.listener.Close();
                 this.listener.Dispose();
                 this.listener = null;
+                this.started = false;
             }
         }
 
@@ -187,8 +190,9 @@ namespace cytevio.communication.server
                     if (msg.HttpMethod == "HEAD")
                     {
                         // head is an abbreviated http get which just returns a success or failure return code depending
-                        // on the return value of the api.   200 is the successful return code so just close the output stream
-                        // and return.   
+                        // on the return value of the api: 200 on success, 404 for an unknown action, else 500.
+                        var headResult = this.dispatcher.ProcessRequest(requestBody, ctx);
+                        rsp.StatusCode = !headResult.Failure ? ctx.ResponseCode : headResult.Info().StartsWith("Error: unknown action") ? 404 : 500;
                         context.Response.Close();
                         this.listener?.BeginGetContext(this.ListenerCallback, this.listener);
                         return;

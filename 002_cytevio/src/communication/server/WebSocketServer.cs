@@ -23,6 +23,11 @@ namespace cytevio.communication.server
         protected Stream stream;
         private object _writeLock = new object();
 
+        /// <summary>
+        /// How long Execute waits for the other end's answer before it fails
+        /// </summary>
+        public TimeSpan ExecuteTimeout { get; set; } = TimeSpan.FromMinutes(1);
+
         public BidiConnection(IConfigurationFactory factory, IFormatter formatter, IRequestDispatcher dispatcher)
         {
             this.factory = factory ?? throw new ArgumentNullException(nameof(factory));
@@ -54,7 +59,8 @@ namespace cytevio.communication.server
 
         private IData ProcessRequest( IData request)
         {
-            return dispatcher.ProcessRequest(request.Data("request"), new Context("POST", request.Str("action"), null)).Value.AsData;
+            // A failed request, such as an unknown action, is answered with its error.
+            return dispatcher.ProcessRequest(request.Data("request"), new Context("POST", request.Str("action"), null)).Check().Value.AsData;
         }
 
         protected async void ProcessClient(TcpClient client, Action onError)
@@ -81,11 +87,13 @@ namespace cytevio.communication.server
                             var fullRsp = factory.Create().Set("response", rsp).Set("id", id);
                             WriteData(fullRsp);
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            // The caller gets the error, so its Execute does not wait in vain.
+                            WriteData(factory.Create().Set("error", (e.InnerException ?? e).Message).Set("id", id));
                         }
                     }
-                    else if (full.Contains("response"))
+                    else if (full.Contains("response") || full.Contains("error"))
                     {
                         if (!string.IsNullOrEmpty(id))
                         {
@@ -112,6 +120,7 @@ namespace cytevio.communication.server
             }
             catch
             {
+                client.Close();
                 onError();
             }
         }
@@ -139,10 +148,22 @@ namespace cytevio.communication.server
 
             }
             var full = factory.Create().Set("action", action).Set("request", request).Set("id",id);
-            WriteData(full);
+            try
+            {
+                WriteData(full);
 
-            evt.WaitOne();
+                // Without an answer in time (the link dropped, the answer was lost) the call fails.
+                if (!evt.WaitOne(ExecuteTimeout))
+                    return RVHelper.AsRV<IData>(null, MsgType.Error, $"No response to {action} within {ExecuteTimeout}");
+            }
+            finally
+            {
+                lock (callBacks)
+                    callBacks.Remove(id);
+            }
 
+            if (result.Value.Contains("error"))
+                return RVHelper.AsRV<IData>(null, MsgType.Error, result.Value.Str("error"));
             return result.Value.Data("response").AsRV();
         }
 
@@ -158,6 +179,9 @@ namespace cytevio.communication.server
 
         protected void WriteBlock(byte[] buffer, int offset, int len)
         {
+            // The length goes out in two bytes, so a longer block would break the peer's framing.
+            if (len > ushort.MaxValue)
+                throw new InvalidDataException($"Block length {len} exceeds {ushort.MaxValue}");
             lock (_writeLock)
             {
                 this.stream.WriteByte((byte)(len & 0xFF));
@@ -241,7 +265,6 @@ namespace cytevio.communication.server
                     lock (this.server.connections)
                         this.server.connections.Add(this.InstanceID, this);
                     var tmpID = this.InstanceID;
-                    this.InstanceID = null;
                     ProcessClient(client, () =>
                     {
                         lock (server.connections)
@@ -252,9 +275,11 @@ namespace cytevio.communication.server
                 {
                     lock (this.server.connections)
                     {
-                        if (this.InstanceID != null)
+                        // A duplicate id is refused; the live connection registered under it stays.
+                        if (this.InstanceID != null && this.server.connections.TryGetValue(this.InstanceID, out var conn) && conn == this)
                             this.server.connections.Remove(this.InstanceID);
                     }
+                    client.Close();
                 }
             }
             public BidiServerConnection(IConfigurationFactory factory, IFormatter formatter, IRequestDispatcher dispatcher, TcpClient client, BidiServer server) : base(factory, formatter, dispatcher)
@@ -299,9 +324,10 @@ namespace cytevio.communication.server
             {
                 if (!connected)
                 {
+                    TcpClient client = null;
                     try
                     {
-                        var client = new TcpClient();
+                        client = new TcpClient();
                         client.Connect(hostname, port);
                         this.stream = client.GetStream();
 
@@ -323,6 +349,7 @@ namespace cytevio.communication.server
                     catch
                     {
                         connected = false;
+                        client?.Close();
                     }
                 }
                 Thread.Sleep(1000);

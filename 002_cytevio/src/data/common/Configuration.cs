@@ -48,9 +48,6 @@ namespace cytevio.data.common
                 }
                 else if (isExeConfig)
                 {
-                    // The file read is the calling assembly's own config next to its DLL, not the
-                    // file named by the caller.
-                    file = Assembly.GetCallingAssembly().Location + ".config";
                     var doc = new XmlDocument();
                     doc.Load(file);
                     var nodes = doc.SelectSingleNode("//appSettings")?.ChildNodes;
@@ -62,10 +59,8 @@ namespace cytevio.data.common
                             if(item is XmlElement e){
                                 var key = e.GetAttribute("key");
                                 var value = e.GetAttribute("value");
-                                // GetAttribute returns an empty string rather than null for a
-                                // missing attribute, so elements without a key store under an
-                                // empty key.
-                                if(key != null)
+                                // Only add elements are settings; clear and remove are skipped.
+                                if(e.Name == "add")
                                     data[key] = value;
                             }
                         }

@@ -30,12 +30,12 @@ namespace cytevio.data.maintenance {
             try {
                 var assembl = Assembly.LoadFile(assembly);
                 var types = assembl.GetTypes();
-                // The first type whose interfaces include one named IDatabaseMaintenance is used.
-                // The match is by simple name, and the type needs a public parameterless
+                // The first concrete class whose interfaces include one named IDatabaseMaintenance
+                // is used. The match is by simple name, and the type needs a public parameterless
                 // constructor.
                 foreach (var type in types) {
                     var i = type.GetInterface(nameof(IDatabaseMaintenance));
-                    if (i != null) {
+                    if (i != null && type.IsClass && !type.IsAbstract) {
                         // The as-cast gives null if the matched type is not this
                         // IDatabaseMaintenance, so the result can succeed with a null value.
                         return RVHelper.AsRV(Activator.CreateInstance(type) as IDatabaseMaintenance);

@@ -15,8 +15,8 @@ namespace cytevio.data.meta
 
         public static List<FieldDef> DiscoverMeta(this Type type, Func<string, Type, bool> filter = null)
         {
-            // The dictionary is passed down through every recursion but is never read or filled in
-            // the code shown.
+            // The dictionary holds the types being discovered on the current path, so a type that
+            // refers back to one of them is not expanded again.
             var dic = new Dictionary<Type, List<FieldDef>>();
             return DiscoverMetaInternal(type, filter, dic);
         }
@@ -101,6 +101,9 @@ namespace cytevio.data.meta
             var lst = new List<FieldDef>();
             if (includeParent)
                 lst.Add(new FieldDef("__parentId", typeof(string)));
+            if (discovered.ContainsKey(type))
+                return lst;
+            discovered.Add(type, lst);
 
             bool useId = false;
             // Properties with the same name, such as those hidden with new in a derived class, are
@@ -159,8 +162,8 @@ namespace cytevio.data.meta
                 }
                 else
                 {
-                    // Prefix chains grow, so A.B.C gives "A#B#C". A self-referencing type recurses
-                    // without end.
+                    // Prefix chains grow, so A.B.C gives "A#B#C". A self-referencing type stops at
+                    // the type's second visit.
                     var nLst = DiscoverMetaInternal(ptype, filter, discovered, false, pstring);
                     lst.AddRange(nLst);
                     continue;
@@ -173,6 +176,7 @@ namespace cytevio.data.meta
             // Duplicate names are dropped, keeping the first. For example, an element type that
             // has its own __id or __parentId keeps the earlier definition.
             lst = lst.DistinctBy(x => x.Name).ToList();
+            discovered.Remove(type);
             return lst;
         }
     }

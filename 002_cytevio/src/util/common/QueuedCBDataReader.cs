@@ -50,7 +50,8 @@ namespace cytevio.util.common
         {
             rowQueue.Enqueue(row);
             Throtte();
-            return true;
+            // false once the reader is closed, so the callback can stop producing
+            return !closed;
         }
 
         private void Start(Action load)

@@ -27,6 +27,10 @@ namespace cytevio.util.common
         private object[] _singleCurrentBuffer;
 
         protected Thread loaderThread;
+        /// <summary>
+        /// Set by Close or Dispose: the producer is no longer held back and should stop.
+        /// </summary>
+        protected volatile bool closed;
 
         private int checkCounter = 0;
         protected Type[] fieldTypes;
@@ -61,7 +65,7 @@ namespace cytevio.util.common
                     queueFullCounter++;
                     // Waiting down to the lower limit rather than just below maxQueueSize keeps
                     // the producer from switching between sleeping and running on every check.
-                    while (rowQueue.Count > resumeLimt)
+                    while (rowQueue.Count > resumeLimt && !closed)
                     {
                         Thread.Sleep(2);
                         queueWaitDropCounter++;
@@ -137,6 +141,7 @@ namespace cytevio.util.common
 
         public void Dispose() 
         {
+            Close();
         }
 
         public int FieldCount
@@ -260,6 +265,8 @@ namespace cytevio.util.common
 
         public void Close()
         {
+            closed = true;
+            rowQueue.Clear();
         }
 
         public int Depth

@@ -157,12 +157,12 @@ namespace cytevio.util.common
                 i++;
             }
 
-            // Handles a final line with no closing newline; the check index > 0 means fields have
-            // been seen since the last line break.
+            // Handles a final line with no closing newline; index > 0 means delimiters have been
+            // seen since the last line break, start < end that a single field has data.
             if (start <= end)
             {
                 //last block still in buffer and got not processed yet
-                if (index > 0)
+                if (index > 0 || start < end)
                 {
                     lineAction(ctx, ref i, ref index, ref start);
                 }
@@ -177,6 +177,8 @@ namespace cytevio.util.common
         {
             //error procesisng one line, skip to beginning for next line
             ctx.Errors.Add(ex);
+            // A bad last line without a newline is consumed too, so it is not handed on after the loop.
+            start = end;
             while (i < end)
             {
                 index = 0;

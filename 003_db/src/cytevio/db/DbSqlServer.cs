@@ -750,13 +750,13 @@ namespace cytevio.db
 
 		public IResult<int> BulkInsert(string table, IEnumerable<FieldDef> fields, Action<Func<IData, bool>> cb, IData options)
 		{
-			QueuedCBDataReader reader = new QueuedCBDataReader(cb, fields);
+			using QueuedCBDataReader reader = new QueuedCBDataReader(cb, fields);
 			return BulkInsert(table, reader, options).TraceError(tracer, sqlserver.SqlTraceProvider.QXSQL_BULKINSERTIDATA_FAIL);
 		}
 
 		public IResult<int> BulkInsert(string table, IEnumerable<FieldDef> fields, Action<Func<object[], bool, bool>> cb, IData options)
 		{
-			QueuedCBDataReader reader = new QueuedCBDataReader(cb, fields);
+			using QueuedCBDataReader reader = new QueuedCBDataReader(cb, fields);
 			return BulkInsert(table, reader, options).TraceError(tracer, sqlserver.SqlTraceProvider.QXSQL_BULKINSERTARRAY_FAIL);
 		}
 
