@@ -4,7 +4,7 @@ namespace cytevio.Tests;
 public class BidiTests
 {
     [Fact]
-    public void Job12_BidiExecutesFromClientToServerAndBack() => Within(() =>
+    public void BidiExecutesFromClientToServerAndBack() => Within(() =>
     {
         var port = FreePort();
         var server = new BidiServer(F, Json, new RequestDispatcher().AddRequestHandler(new Echo()));

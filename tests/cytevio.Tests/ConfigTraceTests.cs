@@ -60,7 +60,7 @@ public class ConfigTraceTests : IDisposable
     }
 
     [Fact]
-    public void Job13_AppConfigUpdateThenLoad()
+    public void AppConfigUpdateThenLoad()
     {
         var dir = TempDir();
         var cfg = F.Create().Set("Name", "x").Set("Port", 81);
@@ -99,7 +99,7 @@ public class ConfigTraceTests : IDisposable
     }
 
     [Fact]
-    public void Job18_TracerWritesLogLines_DisablesListedItems_KeepsHighestSeverity()
+    public void TracerWritesLogLines_DisablesListedItems_KeepsHighestSeverity()
     {
         var log = Path.Combine(TempDir(), "t.log");
         File.WriteAllText(log, "old\n");
@@ -143,7 +143,7 @@ public class ConfigTraceTests : IDisposable
     }
 
     [Fact]
-    public void Job19_TraceMatrixOverAFolderOfAssemblies()
+    public void TraceMatrixOverAFolderOfAssemblies()
     {
         var dir = TempDir();
         File.Copy(typeof(MatrixTP).Assembly.Location, Path.Combine(dir, "cytevio.Tests.dll"));

@@ -11,7 +11,7 @@ public class Poco
 public class DataTests
 {
     [Fact]
-    public void Job4_DataObjectsRoundTripThroughJson()
+    public void DataObjectsRoundTripThroughJson()
     {
         var d = F.From(new { Name = "a", N = 3 });
         d.Data("Inner").Set("X", 1.5).Data("Deep").Set("ok", true);

@@ -48,7 +48,7 @@ public class MiscTests
         new DatabaseMaintenance().Execute(assembly, tag, "db1", F.Create(), F.Create(), new NullTracer());
 
     [Fact]
-    public void Job14_DatabaseMaintenanceRunsTheCallersPlugIn()
+    public void DatabaseMaintenanceRunsTheCallersPlugIn()
     {
         var parameters = F.Create();
         var r = new DatabaseMaintenance().Execute(typeof(Maintenance).Assembly.Location, "vacuum", "db1", parameters, F.Create().Set("server", "s"), new NullTracer());
@@ -68,7 +68,7 @@ public class MiscTests
     }
 
     [Fact]
-    public void Job15_DiscoverMetaFromAType()
+    public void DiscoverMetaFromAType()
     {
         var defs = typeof(Order).DiscoverMeta();
         Assert.Equal(new[] { "Id", "Qty", "Day", "Ship#City", "Ship#Geo#Lat", "Lines", "Tags", "Extra", "__id" }, defs.Select(d => d.Name));
@@ -96,7 +96,7 @@ public class MiscTests
     }
 
     [Fact]
-    public void Job16_ScanFieldsFromData()
+    public void ScanFieldsFromData()
     {
         var rows = (List<IData>)Json.Deserialize("[{\"id\":1,\"v\":null,\"addr\":{\"city\":\"c\"},\"items\":[{\"sku\":\"a\"},{\"sku\":null,\"qty\":2}],\"tags\":[\"x\"]}," +
             "{\"id\":2,\"v\":1.5,\"addr\":null,\"items\":[{\"sku\":\"b\",\"n\":null}]}]", null, true);
@@ -110,7 +110,7 @@ public class MiscTests
     }
 
     [Fact]
-    public void Job17_LicenceCheckRefusesEveryModule()
+    public void LicenceCheckRefusesEveryModule()
     {
         Assert.False(ModuleRequireLicenseAttribute.HasLicense((ModuleType)1, (LicenseType)2));
         Assert.False(ModuleRequireLicenseAttribute.HasLicense(typeof(NeedsLicense), (LicenseType)2));
@@ -121,7 +121,7 @@ public class MiscTests
     }
 
     [Fact]
-    public void Job20_TextUtilities()
+    public void TextUtilities()
     {
         Assert.Equal("&lt;a&gt; &amp; &quot;&apos;", "<a> & \"'".Escape(EscapeType.Xml));
         Assert.Equal(("O''Brien", "O'Brien", (string)null), ("O'Brien".Escape(EscapeType.Sql), "O'Brien".Escape(EscapeType.None), ((string)null).Escape(EscapeType.Sql)));

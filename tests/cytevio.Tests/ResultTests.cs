@@ -18,7 +18,7 @@ public class ResultTests
     }
 
     [Fact]
-    public void Job5_ResultsCarryMessagesAndInfo()
+    public void ResultsCarryMessagesAndInfo()
     {
         var ok = Helper.TryCatch(() => "v".AsRV(MsgType.Warn, "careful"));
         Assert.Equal(("v", false, "Warn: careful"), (ok.Value, ok.Failure, ok.Info()));

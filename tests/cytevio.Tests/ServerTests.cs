@@ -14,7 +14,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void Job6_HttpApiServerCallsHandlerMethods() => Within(() =>
+    public void HttpApiServerCallsHandlerMethods() => Within(() =>
     {
         var url = Url();
         var server = ApiServer.Create(F, new Echo()).Start(url);
@@ -89,7 +89,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void Job7_ApiOverNamedPipe() => Within(() =>
+    public void ApiOverNamedPipe() => Within(() =>
     {
         var name = "cytevio-" + Guid.NewGuid().ToString("n");
         var server = ApiServer.Create(F, new Meta("/")).Start("pipe://" + name);
@@ -124,7 +124,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void Job8_ApiOverWebSocket() => Within(() =>
+    public void ApiOverWebSocket() => Within(() =>
     {
         var port = FreePort();
         var server = ApiServer.Create(F, new Echo()).Start($"ws://127.0.0.1:{port}/api/");
@@ -154,7 +154,7 @@ public class ServerTests
     static IData Req(string meta) => F.Create().Set("__meta", meta).Set("name", "m");
 
     [Fact]
-    public void Job9_MetaTypeDispatch()
+    public void MetaTypeDispatch()
     {
         Assert.Equal("Items", dispatcher.ProcessRequest(Req("qx-get-info"), new Context("POST", "Items")).Value.AsData.Str("path"));
         Assert.Equal("m", dispatcher.ProcessRequest(Req("qx-hello"), new Context("POST", "items")).Value.AsData.Str("hello"));
@@ -187,7 +187,7 @@ public class ServerTests
     }
 
     [Fact]
-    public void Job10_StoreServerOverHttp() => Within(() =>
+    public void StoreServerOverHttp() => Within(() =>
     {
         var url = Url();
         var store = new MemStore();
@@ -212,7 +212,7 @@ public class ServerTests
     });
 
     [Fact]
-    public void Job11_RestProxyForwardsToAnotherServer() => Within(() =>
+    public void RestProxyForwardsToAnotherServer() => Within(() =>
     {
         var backUrl = Url();
         var frontUrl = Url();
