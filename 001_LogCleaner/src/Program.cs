@@ -72,7 +72,7 @@ namespace LogCleaner
     public class Tool : IToolService
     {
         private IConfigurationFactory factory;
-        private ITracer T;
+        private ITracer tracer;
         private IData settings;
         /// <summary>
         /// The timer is kept in a field so it stays referenced while the service runs between
@@ -84,7 +84,7 @@ namespace LogCleaner
         {
             if (factory == null) throw new ArgumentNullException("factory");
             this.factory = factory;
-            this.T = tracer;
+            this.tracer = tracer;
             this.settings = config;
         }
 
@@ -122,8 +122,7 @@ namespace LogCleaner
             List<string> wasRunning = new List<string>();
             try
             {
-                var formatter = new JsonFormatter(factory);
-                T.Trace(TP.LOGCLEANER_STARTING);
+                tracer.Trace(TP.LOGCLEANER_STARTING);
 
                 List<string> services = new List<string>
                 {
@@ -165,14 +164,14 @@ namespace LogCleaner
                     }
                     catch (Exception e)
                     {
-                        T.Trace(TP.LOGCLEANER_STOPSERVICEERROR, x + ": " + e.Message);
+                        tracer.Trace(TP.LOGCLEANER_STOPSERVICEERROR, x + ": " + e.Message);
                     }
                 });
             
                 //wait 10 seconds to make sure process has been killed
                 Thread.Sleep(10000);
-                //kill proccess
-                killProcces("SYVIVO.PluginManager");
+                //kill process
+                KillProcess("SYVIVO.PluginManager");
                 
 
                 DirectoryInfo traceData = new DirectoryInfo(Path.Combine(installLocation, "SYVIVO_DM", "trace", "data"));
@@ -187,7 +186,7 @@ namespace LogCleaner
                         file.Delete();
                     }catch(Exception e)
                     {
-                        T.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
+                        tracer.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
                     }
                 }
 
@@ -211,7 +210,7 @@ namespace LogCleaner
                         }
                         catch (Exception e)
                         {
-                            T.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
+                            tracer.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
                         }
                     }
 
@@ -225,7 +224,7 @@ namespace LogCleaner
                         }
                         catch (Exception e)
                         {
-                            T.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
+                            tracer.Trace(TP.LOGCLEANER_DELETINGFILESERROR, e);
                         }
                     }
                 }
@@ -234,7 +233,7 @@ namespace LogCleaner
             {
                 // Every failure outside the per-file deletes ends here, after being traced with
                 // its full exception text.
-                T.Trace(TP.LOGCLEANER_ERROR, e.ToString());
+                tracer.Trace(TP.LOGCLEANER_ERROR, e.ToString());
             }
             finally
             {
@@ -249,7 +248,7 @@ namespace LogCleaner
                     }
                     catch (Exception e)
                     {
-                        T.Trace(TP.LOGCLEANER_STARTSERVICEERROR, x + ": " + e.Message);
+                        tracer.Trace(TP.LOGCLEANER_STARTSERVICEERROR, x + ": " + e.Message);
                     }
                 });
             }
@@ -260,9 +259,9 @@ namespace LogCleaner
            
         }
 
-        private void killProcces (string proccesName)
+        private void KillProcess(string processName)
         {
-            foreach (var process in Process.GetProcessesByName(proccesName))
+            foreach (var process in Process.GetProcessesByName(processName))
             {
                 // Kill on a process that has already exited throws, which also lands in the outer
                 // catch; the stopped services are still restarted.
@@ -285,7 +284,7 @@ namespace LogCleaner
         public static TraceItem LOGCLEANER_ERROR = new TraceItem(8, TraceSeverity.Error, "Error: {0}");
 
 
-        private static TP LogCLeaner;
+        private static TP instance;
 
         private TP() { }
 
@@ -293,10 +292,10 @@ namespace LogCleaner
         {
             // The lazy creation is not locked, so it relies on Instance being called before any
             // other threads start.
-            if (LogCLeaner == null)
-                LogCLeaner = new TP();
+            if (instance == null)
+                instance = new TP();
 
-            return LogCLeaner;
+            return instance;
         }
 
         public override int DefaultBlockID
