@@ -29,9 +29,7 @@ namespace cytevio.data.common
             // Only a call with all defaults falls back to ConfigurationSettings.AppSettings when
             // config.json is missing.
             var isFromAssembly = (folder == null && configName == "config.json");
-            // The non-short-circuit | has the same result as || here, because both operands are
-            // plain booleans.
-            if (!File.Exists(file) | isExeConfig)
+            if (!File.Exists(file) || isExeConfig)
             {
                 if (isFromAssembly)
                 {
@@ -74,8 +72,7 @@ namespace cytevio.data.common
                 return factory.CreateData();
             }
             var fmt = new JsonFormatter(factory);
-            var jobj = fmt.Deserialize(File.ReadAllText(file), typeof(IData), false);
-            return (IData)jobj;
+            return (IData)fmt.Deserialize(File.ReadAllText(file), typeof(IData), false);
         }
 
         public static IData Update(IData cfg, string folder = null, string configName = "config.json")
