@@ -55,8 +55,7 @@ namespace cytevio.data.meta
 
             // The match uses the full name, so only these exact types count. A null FullName, as
             // with generic parameters, falls to the default branch.
-            var info = type.FullName;
-            switch (info)
+            switch (type.FullName)
             {
                 case "System.Boolean":
                 case "System.Byte":
@@ -131,17 +130,15 @@ namespace cytevio.data.meta
                     // "#item" value.
                     if (IsEnumerableOf<string>(ptype))
                     {
-                        var tname = "#item";
                         subLst = new List<FieldDef>()
                         {
                             new FieldDef("__parentId", typeof(string)),
-                            new FieldDef(tname)
+                            new FieldDef("#item")
                         };
                     }
                     else if (ptype.IsGenericType)
                     {
-                        var defType = ptype.GetGenericTypeDefinition();
-                        if (defType != null && defType == typeof(List<>))
+                        if (ptype.GetGenericTypeDefinition() == typeof(List<>))
                         {
                             // Element types of lists and arrays are scanned without a prefix and
                             // with includeParent, so their fields are top-level within the child
@@ -164,8 +161,7 @@ namespace cytevio.data.meta
                 {
                     // Prefix chains grow, so A.B.C gives "A#B#C". A self-referencing type stops at
                     // the type's second visit.
-                    var nLst = DiscoverMetaInternal(ptype, filter, discovered, false, pstring);
-                    lst.AddRange(nLst);
+                    lst.AddRange(DiscoverMetaInternal(ptype, filter, discovered, false, pstring));
                     continue;
                 }
             }

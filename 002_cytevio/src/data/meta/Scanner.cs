@@ -93,20 +93,18 @@ namespace cytevio.data.meta
                 // can replace.
                 if (value == null)
                     defs.Add(new FieldDef(path));
-                else if (value is IData)
+                else if (value is IData data)
                 {
-                    var xobj = (IData)value;
-                    var nList = ScanObject(xobj, path);
-                    defs.AddRange(nList);
+                    defs.AddRange(ScanObject(data, path));
                 }
-                else if (value is IEnumerable<IData>)
+                else if (value is IEnumerable<IData> items)
                 {
                     var lst = new List<FieldDef>();
                     lst.Add(new FieldDef("__parentId", typeof(string)));
                     useId = true;
                     // Elements are scanned without a prefix, and their field lists are merged, so
                     // the child table holds the union of keys across items.
-                    foreach (IData eitem in (value as IEnumerable<IData>))
+                    foreach (var eitem in items)
                     {
 
                         var nList = ScanObject(eitem);
@@ -118,11 +116,10 @@ namespace cytevio.data.meta
                }
                 else if (value is IEnumerable && !(value is string))
                 {
-                    var tname = "#item";
                     var lst = new List<FieldDef>()
                         {
                             new FieldDef("__parentId", typeof(string)),
-                            new FieldDef(tname)
+                            new FieldDef("#item")
                         };
                     defs.Add(new FieldDef(path, lst));
                     useId = true;
