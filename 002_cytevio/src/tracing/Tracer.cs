@@ -21,7 +21,7 @@ namespace cytevio.tracing
             if (blockID < 1 || blockID > 0xFFFFF) throw new ArgumentOutOfRangeException(string.Format("BlockID value {0} invalid, range for BlockID is 1-0xFFFFF (1048575)", blockID));
             if (id < 1 || id > 0x3FF) throw new ArgumentOutOfRangeException(string.Format("ID value {0} invalid, range for BlockID is 1-0x3FF (1023)", id));
 
-            return (uint)((uint)blockID << 10 | (uint)id);
+            return (uint)blockID << 10 | (uint)id;
         }
         public void ParseTP(TPBase tp)
         {
@@ -56,7 +56,7 @@ namespace cytevio.tracing
 
 
 
-            var units = tp.GetType();
+            var tpType = tp.GetType();
             var blockID = tp.DefaultBlockID;
             tp.Categories.Clear();
             tp.GetCategories();
@@ -70,7 +70,7 @@ namespace cytevio.tracing
 
 
 
-            var members = units.GetMembers(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
+            var members = tpType.GetMembers(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
             var check = new HashSet<uint>();
 
             foreach (var info in members)
@@ -133,11 +133,9 @@ namespace cytevio.tracing
 
                         tp.TPCode2TraceItems[item.TPCode] = item;
 
-                        var sep = ",";
-
                         if (this.matrixLines!=null)
                             this.matrixLines.Add(
-                                $"{item.TPCode}\t{item.Key}\t{cat2prefix[key].Name}\t{(int)item.Severity}\t{item.Message}\t{(item.MessageParameterNames!=null?string.Join(sep,item.MessageParameterNames):string.Empty)}"
+                                $"{item.TPCode}\t{item.Key}\t{cat2prefix[key].Name}\t{(int)item.Severity}\t{item.Message}\t{(item.MessageParameterNames!=null?string.Join(",",item.MessageParameterNames):string.Empty)}"
                                 );
 
                     }
