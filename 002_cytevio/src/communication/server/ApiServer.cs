@@ -331,7 +331,7 @@ namespace cytevio.communication.server
             this.listener.Start();
 
             for (int i = 0; i < queueSize; i++)
-                this.listener.BeginGetContext(new AsyncCallback(this.ListenerCallback), this.listener);
+                this.listener.BeginGetContext(this.ListenerCallback, this.listener);
 
             return this;
         }
@@ -353,7 +353,7 @@ namespace cytevio.communication.server
             try
             {
                 context = listener.EndGetContext(asyncResult);
-                listener.BeginGetContext(new AsyncCallback(this.ListenerCallback), listener);
+                listener.BeginGetContext(this.ListenerCallback, listener);
             }
             catch (Exception)
             {

@@ -172,9 +172,7 @@ namespace cytevio.communication.server
             string line = formatter.Serialize(full, new FormatterOptions());
 
             byte[] bytes = Encoding.UTF8.GetBytes(line);
-            int len = bytes.Length;
-
-            WriteBlock(bytes, 0, len);
+            WriteBlock(bytes, 0, bytes.Length);
         }
 
         protected void WriteBlock(byte[] buffer, int offset, int len)

@@ -28,8 +28,7 @@ namespace cytevio.data.maintenance {
             if (!File.Exists(assembly))
                 return RVHelper.AsRV(ret, MsgType.Error, $"Assembly '{assembly}' does not exists");
             try {
-                var assembl = Assembly.LoadFile(assembly);
-                var types = assembl.GetTypes();
+                var types = Assembly.LoadFile(assembly).GetTypes();
                 // The first concrete class whose interfaces include one named IDatabaseMaintenance
                 // is used. The match is by simple name, and the type needs a public parameterless
                 // constructor.
