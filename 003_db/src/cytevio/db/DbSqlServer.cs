@@ -408,8 +408,7 @@ namespace cytevio.db
 				cs = builder.ToString();
 			}
 				
-			var connection = new SqlConnection(cs);
-			return connection;
+			return new SqlConnection(cs);
 		}
 
 		private IResult<R> WithConnection<R>(Func<SqlConnection, IResult<R>> func)
@@ -632,8 +631,8 @@ namespace cytevio.db
 
 				if (recreateTable)
 				{
-					string querry = $"IF OBJECT_ID(N'[{EscapeLiteral(tableName)}]', N'U') IS NOT NULL \r\nDROP TABLE [{tableName}]";
-					Execute(querry).Check();
+					string dropQuery = $"IF OBJECT_ID(N'[{EscapeLiteral(tableName)}]', N'U') IS NOT NULL \r\nDROP TABLE [{tableName}]";
+					Execute(dropQuery).Check();
 				}
 
 				// The table's existence is checked after any drop, so a recreated table goes
@@ -990,8 +989,7 @@ namespace cytevio.db
 					// row, which links the child tables to this row.
 					if (type == DbStatementType.Insert && key == "__id")
 					{
-						Guid b = Guid.NewGuid();
-						id = b.ToString();
+						id = Guid.NewGuid().ToString();
 
 						command.Parameters[ctx.ParamIndexes[key]].Value = id;
 					}
