@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds everything and runs every test. PostgreSQL is brought up first for the SQL Server
-# stand-in that 003_db's tests start in-process.
+# stand-in that the db tests start in-process.
 set -euo pipefail
 cd "$(dirname "$0")"
 bash stubs/SqlServerStandIn/start.sh --postgres-only
