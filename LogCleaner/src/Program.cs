@@ -7,7 +7,6 @@ using System.Threading;
 using System.ServiceProcess;
 using System.Diagnostics;
 using System.IO;
-using cytevio.data.common;
 using System.Reflection;
 
 namespace LogCleaner
